@@ -1,0 +1,3 @@
+namespace Clans.Server.Model
+{
+}
