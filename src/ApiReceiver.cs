@@ -280,7 +280,7 @@ internal abstract class ApiReceiver : IApiReceiver
         }
 
         // Only the final result is used; the progress handler does nothing.
-        ClanRequests.Send(Op.StorageOpen, _ => { }, result =>
+        ClanRequests.Send(Op.ReadStorage, _ => { }, result =>
         {
             if (result.Ok) callback(true, StorageJson(StorageContents.Read(result.Extra))); else callback(false, RequestError(result));
         });

@@ -77,6 +77,9 @@ namespace Clans
             System.Type[] types = AccessTools.GetTypesFromAssembly(typeof(Clans).Assembly);
             foreach (System.Type type in types)
             {
+                // Only patch classes: Harmony runs a class's static Prepare method as a patch hook,
+                // and other classes (YamlConfigManager, BannerArt) have a Prepare of their own.
+                if (!type.IsDefined(typeof(HarmonyPatch), false)) continue;
                 try
                 {
                     // Each type patches on its own, so one failing patch disables only its

@@ -322,7 +322,7 @@ namespace Clans
                 {
                     string name = args.Args.GetStringFrom(0);
                     ClientActions.CreateClan(name, string.Empty,
-                        Clans.Settings.ClansSettings.Emblems.Default, true,
+                        global::Clans.Settings.ClansSettings.Emblems.Default, true,
                         Report(args, "Founded " + name + "."));
                 }, area: "clan");
 
@@ -684,7 +684,7 @@ namespace Clans
                     int size = Math.Max(1, Math.Min(50, args.Args.GetInt(2, 3)));
 
                     string problem = ClanRules.CheckName(name, 0);
-                    if (problem != null) { args.Output.Error("'" + name + "' cannot be used: " + Loc(problem), true); return; }
+                    if (problem != null) { args.Output.Error("'" + name + "' cannot be used: " + new NetResult(false, problem, new[] { ClansConfig.NameMinLength.Value.ToString(), ClansConfig.NameMaxLength.Value.ToString() }).Message(), true); return; }
 
                     ClanRecord clan = ClanService.Found("fake:" + name + ":0", name + " Leader", name,
                         "A clan made for testing.", ClansSettings.Emblems.Default.Clone(), true);

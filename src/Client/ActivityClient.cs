@@ -53,7 +53,7 @@ internal static class ActivityClient
         PeriodStartUtc = body.ReadLong();
         PeriodEndUtc = body.ReadLong();
         // The skip tool advances every client's clock together with the server's.
-        Clans.Core.WeeklyClock.DebugOffsetSeconds = body.ReadLong();
+        global::Clans.Core.WeeklyClock.DebugOffsetSeconds = body.ReadLong();
         Active.Clear();
         HuntTargets.Clear();
         int count = body.ReadInt();
@@ -63,7 +63,7 @@ internal static class ActivityClient
             Active.Add(info);
             // Only targets still short of their count are tracked, so kills of finished targets
             // are not sent.
-            if (info.Type == ActivityType.Hunt && info.State == ActivityState.Running)
+            if (info.Type == ActivityType.TrophyHunt && info.State == ActivityState.Running)
             {
                 foreach (var t in info.Targets)
                     if (t.Count < t.Required)

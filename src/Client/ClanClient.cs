@@ -338,6 +338,13 @@ internal static class ClanClient
         }
     }
 
+    // Leaving the world (the game's network shutdown) resets the client state.
+    [HarmonyPatch(typeof(ZNet), nameof(ZNet.Shutdown))]
+    private static class WorldUnloadPatch
+    {
+        private static void Postfix() => OnWorldUnload();
+    }
+
     [HarmonyPatch(typeof(Player), "OnSpawned")]
     private static class SpawnedPatch
     {
@@ -399,7 +406,7 @@ internal static class ClanMap
     {
         if (!ClanClient.Welcomed)
             return;
-        ClanRequests.Report(Op.ClanMapSharing, pkg => pkg.Write(ClansConfig.VisibleToClan.Value));
+        ClanRequests.Report(Op.MapSharing, pkg => pkg.Write(ClansConfig.VisibleToClan.Value));
     }
 
     private static void OnPositions(uint reqId, ZPackage body)

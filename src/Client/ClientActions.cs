@@ -107,7 +107,7 @@ namespace Clans.Client
                     {
                         // The name was reserved against the fee and the fee cannot be paid, so let it go and
                         // quote the player the price.
-                        ClanRequests.Send(Op.AbandonReservation,
+                        ClanRequests.Send(Op.CancelCreate,
                             pkg => pkg.Write(reservation),
                             (NetResult _) => { });
                         done?.Invoke(new NetResult(false, "$clans_err_cannot_afford", new[] { fee.ToString() }));
@@ -526,7 +526,7 @@ namespace Clans.Client
         internal static void Ping()
         {
             // A one-way report with no reply handler; the payload is UTC ticks.
-            ClanRequests.Report(Op.ClientPing,
+            ClanRequests.Report(Op.Ping,
                 pkg => pkg.Write(DateTime.UtcNow.Ticks));
         }
     }

@@ -10,9 +10,9 @@ namespace Clans.Compat;
 /// </summary>
 internal static class EpicLootBounties
 {
-    internal static List<Clans.Net.ReportedBounty> ParseActive(string json)
+    internal static List<global::Clans.Net.ReportedBounty> ParseActive(string json)
     {
-        var bounties = new List<Clans.Net.ReportedBounty>();
+        var bounties = new List<global::Clans.Net.ReportedBounty>();
         // Anything but a JSON array, including null, empty or malformed text, gives an empty list.
         if (Parse(json) is not IList<object> items) { return bounties; }
         foreach (object node in items)
@@ -21,7 +21,7 @@ internal static class EpicLootBounties
             string state = Text(values, "State");
             // Every state except these two is dropped.
             if (state != "InProgress" && state != "Complete") { continue; }
-            var bounty = new Clans.Net.ReportedBounty
+            var bounty = new global::Clans.Net.ReportedBounty
             {
                 Id = Text(values, "Id"),
                 MonsterId = Text(values, "MonsterId"),
@@ -40,7 +40,7 @@ internal static class EpicLootBounties
                     {
                         // Count is truncated toward zero, so 2.9 becomes 2 and a missing count
                         // becomes 0.
-                        bounty.Adds.Add(new Clans.Net.ReportedBountyAdd { MonsterId = Text(add, "MonsterId"), Count = (int)Number(add, "Count") });
+                        bounty.Adds.Add(new global::Clans.Net.ReportedBountyAdd { MonsterId = Text(add, "MonsterId"), Count = (int)Number(add, "Count") });
                     }
                 }
             }

@@ -229,7 +229,7 @@ internal sealed class ClanTotem : MonoBehaviour, Hoverable, Interactable
         string clanName = ClanClient.Clan(info.ClanId)?.Name ?? "";
         string text = GetHoverName() + "\n" + clanName;
 
-        if (info.State == ActivityState.Pending)
+        if (info.State == ActivityState.Placed)
         {
             if (CanBegin(info))
             {
@@ -286,7 +286,7 @@ internal sealed class ClanTotem : MonoBehaviour, Hoverable, Interactable
             return TakeChest(info, Player.m_localPlayer);
         }
 
-        if (info.State != ActivityState.Pending || !CanBegin(info))
+        if (info.State != ActivityState.Placed || !CanBegin(info))
         {
             return false;
         }

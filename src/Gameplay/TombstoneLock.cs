@@ -1,9 +1,9 @@
 namespace Clans.Gameplay
 {
-    using Clans.Client;
-    using Clans.Core;
-    using Clans.Settings;
-    using Clans.UI;
+    using global::Clans.Client;
+    using global::Clans.Core;
+    using global::Clans.Settings;
+    using global::Clans.UI;
     using HarmonyLib;
     using Jotunn.Extensions;
     using UnityEngine;

@@ -30,7 +30,7 @@ namespace Clans.Net
         internal string FortressHandle = "";
         internal readonly List<HuntTarget> Targets = new();
 
-        internal bool Active => State == ActivityState.Pending || State == ActivityState.Running || State == ActivityState.BossPhase;
+        internal bool Active => State == ActivityState.Placed || State == ActivityState.Running || State == ActivityState.BossPhase;
 
         /// <summary>
         /// Field order here must match Read exactly; the package carries no field names.

@@ -10,7 +10,7 @@ namespace Clans.Net
 
         internal const string TimeoutToken = "$clans_err_timeout";
 
-        internal NetResult(bool ok, string token, string[] args, ZPackage extra)
+        internal NetResult(bool ok, string token, string[] args = null, ZPackage extra = null)
         {
             Ok = ok;
             Token = token ?? "";

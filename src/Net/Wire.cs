@@ -152,5 +152,6 @@ namespace Clans.Net
         Notify = 250,
         ChatMessage = 255,
         ChatAttachments = 256,
+        ConfigSync = 260,
     }
 }

@@ -2,12 +2,12 @@ namespace Clans.Server;
 
 using System.Collections.Generic;
 using System.Linq;
-using Clans.Compat;
-using Clans.Core;
-using Clans.Gameplay;
-using Clans.Net;
-using Clans.Server.Model;
-using Clans.Settings;
+using global::Clans.Compat;
+using global::Clans.Core;
+using global::Clans.Gameplay;
+using global::Clans.Net;
+using global::Clans.Server.Model;
+using global::Clans.Settings;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

@@ -78,9 +78,9 @@ namespace Clans.Server
         /// <summary>Whether a channel is one of the clans mod's own group channels.</summary>
         internal static bool IsClansChannel(ChatChannel channel)
         {
-            // Relies on the enum order: every value from Clan through Bounty counts as a clans
+            // Relies on the enum order: every value from Clan through Raid counts as a clans
             // channel, so a new value placed in that span joins it.
-            return channel >= ChatChannel.Clan && channel <= ChatChannel.Bounty;
+            return channel >= ChatChannel.Clan && channel <= ChatChannel.Raid;
         }
 
         // ---- send / fan-out ------------------------------------------------------------------------
@@ -177,7 +177,7 @@ namespace Clans.Server
             PlatformUserID fromPeer = PlatformUserID.None;
             // With no peer, the sender is taken to be the local host and its own platform user
             // stands in. Any exception leaves None, which falls back to the claimed id.
-            try { fromPeer = sender.Peer != null ? Clans.Core.AccountId.PlatformIdOf(sender.Peer) : ((IUser)PlatformManager.DistributionPlatform.LocalUser).PlatformUserID; }
+            try { fromPeer = sender.Peer != null ? global::Clans.Core.AccountId.PlatformIdOf(sender.Peer) : ((IUser)PlatformManager.DistributionPlatform.LocalUser).PlatformUserID; }
             catch (Exception) { }
             return fromPeer.IsValid ? fromPeer.ToString() : claimed;
         }
@@ -185,7 +185,7 @@ namespace Clans.Server
         static void Attach(List<ClanSender> to, string platform, List<ChatLink> links)
         {
             foreach (var recipient in to)
-                ClanNet.Send(recipient, Op.ChatAttachments, 0, pkg => Clans.Net.ChatAttachmentsDto.Write(pkg, platform, links));
+                ClanNet.Send(recipient, Op.ChatAttachments, 0, pkg => global::Clans.Net.ChatAttachmentsDto.Write(pkg, platform, links));
         }
 
         /// <summary>
@@ -326,11 +326,11 @@ namespace Clans.Server
             // error goes back to anyone.
             if (error != null || recipients == null || recipients.Count == 0) return;
 
-            var link = new Clans.Net.ChatLink
+            var link = new global::Clans.Net.ChatLink
             {
                 Kind = ChatLinkKind.Bounty,
                 Label = Clip(NoMarkup(bounty.Name), 80),
-                Payload = Clans.Net.BountyLink.Write(new Vector3(bounty.X, bounty.Y, bounty.Z), bounty.Biome)
+                Payload = global::Clans.Net.BountyLink.Write(new Vector3(bounty.X, bounty.Y, bounty.Z), bounty.Biome)
             };
             // The text is the placeholder for link index 0, so the body is the link alone.
             var message = Message(owner, ChatChannel.Clan, "[[0]]");   // its only content is the link
@@ -411,7 +411,7 @@ namespace Clans.Server
                     request.Fail("$clans_err_bad_request"); return;
             }
 
-            var link = new Clans.Net.ChatLink { Kind = kind, Label = Clip(NoMarkup(label), 80), Id = invite.Id };
+            var link = new global::Clans.Net.ChatLink { Kind = kind, Label = Clip(NoMarkup(label), 80), Id = invite.Id };
 
             // A spoken invite reaches no further than the voice does.
             if (spoke)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Clans.Core;
+using Clans.Net;
 using Clans.Server.Model;
 using Clans.Settings;
 
@@ -315,6 +316,7 @@ namespace Clans.Server
             Sessions.Touch(sender);
             ClanService.OnAccountOnline(sender);
 
+            ConfigNetwork.SendAllTo(sender);   // the settings before the welcome
             ClanNet.Send(sender, Op.Welcome, request.ReqId, pkg =>
             {
                 pkg.Write(2);
@@ -361,6 +363,15 @@ namespace Clans.Server
                 ClanService.OnAccountOffline(account);
                 Logger.LogInfo($"{peer.m_playerName} ({account}) went offline.");
             }
+        }
+
+        /// <summary>
+        /// Leaving the world (the game's network shutdown) resets the server state.
+        /// </summary>
+        [HarmonyLib.HarmonyPatch(typeof(ZNet), nameof(ZNet.Shutdown))]
+        static class WorldUnloadPatch
+        {
+            static void Postfix() => OnWorldUnload();
         }
     }
 }

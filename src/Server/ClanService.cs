@@ -232,7 +232,7 @@ namespace Clans.Server
                 request.Fail("$clans_err_already_in_clan");
                 return;
             }
-            string nameError = ClanRules.CheckName(name, excludingClanId: 0);
+            string nameError = ClanRules.CheckName(name, exceptClanId: 0);
             if (nameError != null)
             {
                 request.Fail(nameError, ClansConfig.NameMinLength.Value.ToString(), ClansConfig.NameMaxLength.Value.ToString());
@@ -295,7 +295,7 @@ namespace Clans.Server
                 request.Fail("$clans_err_already_in_clan");
                 return;
             }
-            string nameError = ClanRules.CheckName(r.Name, excludingClanId: 0);
+            string nameError = ClanRules.CheckName(r.Name, exceptClanId: 0);
             if (nameError != null)
             {
                 request.Fail(nameError, ClansConfig.NameMinLength.Value.ToString(), ClansConfig.NameMaxLength.Value.ToString());
@@ -874,7 +874,7 @@ namespace Clans.Server
             int adminIndex = ClanRules.RankIndex(clan, ClanRules.Member(clan, request.Sender.Account).RankId);
             ClanPermission mask = admin
                 ? ClanPermissions.All
-                : ClanRules.Permissions(clan, ClanRules.Member(clan, request.Sender.Account)) & ~ClanPermission.Administer;
+                : ClanRules.Permissions(clan, ClanRules.Member(clan, request.Sender.Account)) & ~ClanPermission.EditRanks;
             if (!admin)
             {
                 if (incoming.Count <= adminIndex)

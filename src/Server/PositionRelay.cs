@@ -126,7 +126,7 @@ namespace Clans.Server
                     {
                         continue;
                     }
-                    ClanNet.Send(to, Op.PartyPositions, pkg =>
+                    ClanNet.Send(to, Op.PartyPositions, 0, pkg =>
                     {
                         pkg.Write(others.Count);
                         foreach (string a in others)
@@ -222,7 +222,7 @@ namespace Clans.Server
             {
                 return;
             }
-            ClanNet.Send(to, Op.ClanPositions, pkg =>
+            ClanNet.Send(to, Op.ClanPositions, 0, pkg =>
             {
                 pkg.Write(clanmates.Count);
                 foreach ((string account, Vector3 position) in clanmates)

@@ -117,10 +117,10 @@ namespace Clans.Settings
                 {
                     continue;
                 }
-                Clans.Gameplay.ClansPrefabs.GuildFeastVariant biome = Clans.Gameplay.ClansPrefabs.GuildFeastOf(feast.Biome);
+                global::Clans.Gameplay.ClansPrefabs.GuildFeastVariant biome = global::Clans.Gameplay.ClansPrefabs.GuildFeastOf(feast.Biome);
                 if (biome == null)
                 {
-                    report.Warn($"Feasts has Biome '{feast.Biome}', which is none of {string.Join(", ", Clans.Gameplay.ClansPrefabs.GuildFeasts.Select(f => f.Biome))}; it is left out.");
+                    report.Warn($"Feasts has Biome '{feast.Biome}', which is none of {string.Join(", ", global::Clans.Gameplay.ClansPrefabs.GuildFeasts.Select(f => f.Biome))}; it is left out.");
                     continue;
                 }
                 // Duplicates are found through the biome name the lookup resolves to, so two

@@ -362,7 +362,7 @@ internal sealed class ActivityTracker : MonoBehaviour
     private static void Rows(ActivityInfo info, List<Row> into)
     {
         into.Clear();
-        if (info.State == ActivityState.Waiting)
+        if (info.State == ActivityState.Placed)
         {
             // A waiting activity shows only this note, whatever its type.
             into.Add(new Row { Text = UiBind.Loc("$clans_tracker_waiting"), Count = "" });

@@ -1,4 +1,5 @@
 using Clans.Client;
+using Clans.Net;
 using Clans.Server;
 using UnityEngine;
 using UnityEngine.UI;

@@ -51,13 +51,13 @@ namespace Clans.UI
             return null;
         }
 
-        internal static T Get<T>(Transform root, string path) where T : Component
+        internal static T Get<T>(this Transform root, string path) where T : Component
         {
             Transform found = Find(root, path);
             return found != null ? found.GetComponent<T>() : null;
         }
 
-        internal static void SetText(Transform root, string path, string text)
+        internal static void SetText(this Transform root, string path, string text)
         {
             TMP_Text label = Get<TMP_Text>(root, path);
             if (label != null) label.text = text ?? "";
@@ -71,7 +71,7 @@ namespace Clans.UI
             if (label != null) label.text = text ?? "";
         }
 
-        internal static Button OnClick(Transform root, string path, UnityAction action)
+        internal static Button OnClick(this Transform root, string path, UnityAction action)
         {
             Button button = Get<Button>(root, path);
             OnClick(button, action);
@@ -97,7 +97,7 @@ namespace Clans.UI
             if (accent != null) accent.gameObject.SetActive(selected);
         }
 
-        internal static void SetActive(Transform root, string path, bool active)
+        internal static void SetActive(this Transform root, string path, bool active)
         {
             Transform found = Find(root, path);
             if (found != null && found.gameObject.activeSelf != active) found.gameObject.SetActive(active);

@@ -60,7 +60,7 @@ namespace Clans.Server.Model
         public Dictionary<string, MemberRecord> Members { get; set; } = new();
         public EmblemData Emblem { get; set; } = new();
         /// <summary>
-        /// Keyed by account.
+        /// Keyed by item prefab.
         /// </summary>
         public Dictionary<string, int> LevelContributions { get; set; } = new();
         public List<ApplicationRecord> Applications { get; set; } = new();

@@ -1,8 +1,23 @@
 using Clans.Net;
 using UnityEngine;
+using YamlDotNet.Serialization;
 
 namespace Clans.Server.Model
 {
+    /// <summary>
+    /// The world state's file form: plain YAML of every record, read back as written.
+    /// </summary>
+    internal static class ModelYaml
+    {
+        private static readonly ISerializer Serializer = new SerializerBuilder().Build();
+        private static readonly IDeserializer Deserializer = new DeserializerBuilder().Build();
+
+        internal static string Write(ClansWorldState state) => Serializer.Serialize(state);
+
+        internal static ClansWorldState Read(string yaml) =>
+            Deserializer.Deserialize<ClansWorldState>(yaml) ?? throw new System.IO.InvalidDataException("The file is empty.");
+    }
+
     /// <summary>
     /// Placed is the zero value, so a default-initialized state reads as Placed.
     /// </summary>

@@ -70,7 +70,7 @@ namespace Clans.UI.Pages
                 ChatChannel channel = ChatClient.Available(ChatChannel.Global)
                     ? ChatChannel.Global
                     : ChatChannel.Clan;
-                ChatClient.PostInvite(ChatLinkKind.Party, channel, delegate (NetResult result)
+                ChatClient.PostInvite(ChatLinkKind.PartyInvite, channel, delegate (NetResult result)
                 {
                     if (result.Ok) ClansWindow.Status(UiBind.Loc("$clans_chat_invite_posted"), false);
                     else ClansWindow.ReportFailure(result);

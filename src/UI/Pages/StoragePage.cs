@@ -192,7 +192,7 @@ namespace Clans.UI.Pages
             ConfirmDialog.Ask(ClansWindow.Root, "$clans_storage_buy",
                 UiBind.Loc("$clans_storage_buy_body", def.Cost), delegate
                 {
-                    ClanRequests.Send(Op.StorageBuy, delegate (ZPackage pkg)
+                    ClanRequests.Send(Op.BuyStorageUpgrade, delegate (ZPackage pkg)
                     {
                         pkg.Write((byte)kind);
                     }, delegate (NetResult result) { if (result.Ok) ClansWindow.Status(UiBind.Loc("$clans_storage_bought"), false); else ClansWindow.ReportFailure(result); });

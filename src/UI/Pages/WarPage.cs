@@ -43,7 +43,7 @@ namespace Clans.UI.Pages
             // "waiting" tail instead.
             int wars = ClanClient.Wars.Count(w => w.State == WarState.Active && w.Involves(mine));
             // Incoming means declared against us: ClanB is the receiving side of a pending war.
-            int incoming = ClanClient.Wars.Count(w => w.State == WarState.Pending && w.ClanB == mine);
+            int incoming = ClanClient.Wars.Count(w => w.State == WarState.Proposed && w.ClanB == mine);
             string summary = wars == 0 ? UiBind.Loc("$clans_war_summary_peace") : UiBind.Loc("$clans_war_summary", wars);
             if (incoming > 0) summary += " " + UiBind.Loc("$clans_war_summary_waiting", incoming);
             UiBind.SetText(T, "Summary", summary);
@@ -79,10 +79,10 @@ namespace Clans.UI.Pages
             UiBind.SetText(item, "Texts/State", Describe(war, mine));
 
             var atWar = war is not null && war.State == WarState.Active;
-            var pending = war is not null && war.State == WarState.Pending && war.ClanB == mine;
+            var pending = war is not null && war.State == WarState.Proposed && war.ClanB == mine;
             // A declaration this clan sent and the other side has not answered yet; only this side
             // can withdraw it.
-            var mine_ = war is not null && war.State == WarState.Pending && war.ClanA == mine;
+            var mine_ = war is not null && war.State == WarState.Proposed && war.ClanA == mine;
             // PeaceOfferedBy is zero when no offer stands; otherwise it holds the offering clan's
             // id.
             var peaceAsked = atWar && war!.PeaceOfferedBy != 0 && war.PeaceOfferedBy != mine;
@@ -118,7 +118,7 @@ namespace Clans.UI.Pages
         private static string Describe(WarSummary? war, long mine)
         {
             if (war is null) return UiBind.Loc("$clans_war_state_peace");
-            if (war.State == WarState.Pending)
+            if (war.State == WarState.Proposed)
                 return UiBind.Loc(war.ClanB == mine ? "$clans_war_state_incoming" : "$clans_war_state_outgoing") + Target(war);
             var ours = war.KillsOf(mine);
             var theirs = war.KillsOf(war.Other(mine));

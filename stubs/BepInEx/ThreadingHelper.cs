@@ -1,0 +1,29 @@
+// Stand-in for BepInEx.ThreadingHelper (the BepInEx mod loader is not on these machines).
+using System;
+using UnityEngine;
+
+namespace BepInEx
+{
+    // A behaviour that lives for the whole session: plug-ins run coroutines on it and post work to the main thread.
+    public sealed class ThreadingHelper : MonoBehaviour
+    {
+        private static ThreadingHelper instance;
+
+        public static ThreadingHelper Instance
+        {
+            get
+            {
+                if (instance == null)
+                {
+                    var holder = new GameObject("BepInEx_ThreadingHelper");
+                    DontDestroyOnLoad(holder);
+                    instance = holder.AddComponent<ThreadingHelper>();
+                }
+                return instance;
+            }
+        }
+
+        // Runs the action on the main thread at the next frame (safe to call from any thread).
+        public void StartSyncInvoke(Action action) => StandInLoop.Post(action);
+    }
+}

@@ -1,0 +1,63 @@
+// Stand-in for Jotunn.Utils and Jotunn.Extensions (the Jotunn library is not on these machines): only what Clans calls.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+namespace Jotunn.Utils
+{
+    public static class AssetUtils
+    {
+        // Asset bundles hold Unity's serialized assets, which nothing here can read; the host is headless
+        // (GUIManager.IsHeadless), so callers skip loading and a request answers null.
+        public static AssetBundle LoadAssetBundleFromResources(string bundleName, Assembly resourceAssembly)
+        {
+            string resource = resourceAssembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(bundleName));
+            Logger.LogWarning("Asset bundle " + (resource ?? bundleName) + " is not loaded: no asset bundle reader on this host");
+            return null;
+        }
+    }
+
+    public enum CompatibilityLevel
+    {
+        NotEnforced,
+        EveryoneMustHaveMod
+    }
+
+    public enum VersionStrictness
+    {
+        None,
+        Major,
+        Minor,
+        Patch
+    }
+
+    // Declares how strictly both sides of a session must run this plug-in (not checked by the stand-in host).
+    [AttributeUsage(AttributeTargets.Class)]
+    public class NetworkCompatibilityAttribute : Attribute
+    {
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforcment, VersionStrictness versionStrictness)
+        {
+            EnforceModOnClients = enforcment;
+            EnforceSameVersion = versionStrictness;
+        }
+
+        public CompatibilityLevel EnforceModOnClients { get; }
+        public VersionStrictness EnforceSameVersion { get; }
+    }
+
+    public class ConfigurationSynchronizationEventArgs : EventArgs
+    {
+        public bool InitialSynchronization { get; set; }
+        public HashSet<string> UpdatedPluginGUIDs { get; set; } = new HashSet<string>();
+    }
+}
+
+namespace Jotunn.Extensions
+{
+    // Clans imports this namespace but calls none of its extension methods.
+    internal static class ExtensionsNamespace
+    {
+    }
+}
