@@ -41,7 +41,9 @@ namespace Clans
             if (string.IsNullOrEmpty(accountId)) return "";
             RosterEntry entry = ClanClient.RosterOf(accountId);
             if (entry != null) return entry.Name;
-            return MyMember(accountId)?.Name ?? "";
+            // Offline clanmates are in the clan detail, offline party or raid mates in the squads.
+            return MyMember(accountId)?.Name
+                ?? PartyClient.Squads.SelectMany(s => s.Members).FirstOrDefault(m => m.Account == accountId)?.Name ?? "";
         }
 
         public override bool IsOnline(string accountId) => ClanClient.RosterOf(accountId) != null;
@@ -81,7 +83,9 @@ namespace Clans
             };
         }
 
-        public override long GetClanIdOf(string accountId) => ClanClient.ClanIdOf(accountId);
+        // Offline clanmates are not on the roster, but the player's own clan detail lists them.
+        public override long GetClanIdOf(string accountId) =>
+            ClanClient.RosterOf(accountId) == null && MyMember(accountId) != null ? ClanClient.MyClan.Id : ClanClient.ClanIdOf(accountId);
 
         protected override bool TryRank(string accountId, out RankInfo rank)
         {
@@ -161,6 +165,14 @@ namespace Clans
         protected override bool TryParty(string accountId, out PartyInfo party)
         {
             RosterEntry entry = ClanClient.RosterOf(accountId);
+            // Offline members of the player's own party or raid are not on the roster, but in its squads.
+            int squad = entry == null ? PartyClient.Squads.FindIndex(s => s.Members.Exists(m => m.Account == accountId)) : -1;
+            if (squad >= 0)
+            {
+                PartyView view = View(squad);
+                party = new PartyInfo { PartyId = view.Id, RaidId = view.RaidId, Squad = view.Squad };
+                return true;
+            }
             if (entry == null || entry.PartyId == 0)
             {
                 party = new PartyInfo();

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -23,11 +24,11 @@ internal sealed class JsonOut
     internal JsonOut Array(string name) => Name(name).Open('[', ']', false);
 
     internal JsonOut Field(string name, string value) => Name(name).Raw(Quote(value));
-    internal JsonOut Field(string name, long value) => Name(name).Raw(value.ToString());
+    internal JsonOut Field(string name, long value) => Name(name).Raw(value.ToString(CultureInfo.InvariantCulture));
     internal JsonOut Field(string name, bool value) => Name(name).Raw(value ? "true" : "false");
 
     internal JsonOut Value(string value) => Comma().Raw(Quote(value));
-    internal JsonOut Value(long value) => Comma().Raw(value.ToString());
+    internal JsonOut Value(long value) => Comma().Raw(value.ToString(CultureInfo.InvariantCulture));
 
     internal JsonOut End()
     {

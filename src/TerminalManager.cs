@@ -703,7 +703,7 @@ namespace Clans
 
                     for (int i = 0; i < count; i++)
                     {
-                        string account = $"fake:applicant:{clan.Id}:{clan.Applications.Count + i}";
+                        string account = $"fake:applicant:{clan.Id}:{clan.Applications.Count}";
                         AccountRecord record = ClanRules.Account(account, true);
                         record.LastCharacterName = $"Applicant {clan.Applications.Count + 1}";
                         record.PendingApplications.Add(clan.Id);
@@ -809,7 +809,8 @@ namespace Clans
                 {
                     ClanRecord a = AdminClan(args, 1);
                     ClanRecord b = AdminClan(args, 2);
-                    if (a == null || b == null || a.Id == b.Id) return;
+                    if (a == null || b == null) return;
+                    if (a.Id == b.Id) { args.Output.Error("A clan cannot go to war with itself.", true); return; }
 
                     WarRecord existing = WarService.Between(a.Id, b.Id);
                     if (args.Args.GetString(3, "start").Equals("end", StringComparison.OrdinalIgnoreCase))

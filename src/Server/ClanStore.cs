@@ -20,9 +20,9 @@ namespace Clans.Server
         internal static bool Loaded => State != null;
 
         /// <summary>
-        /// The server clock in UTC seconds.
+        /// The server clock in UTC seconds, with the week offset that `clans-admin week` sets.
         /// </summary>
-        internal static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        internal static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds() + (State?.DebugWeekOffsetSeconds ?? 0);
 
         private static bool dirty;
         private static float soonTimer = -1f;
@@ -118,6 +118,8 @@ namespace Clans.Server
             }
             catch (Exception ex)
             {
+                // Tried again a little later rather than every frame.
+                soonTimer = SoonSeconds;
                 Logger.LogError($"Could not save the clans to {path}: {ex.Message}");
             }
         }

@@ -128,6 +128,8 @@ namespace BepInEx.Configuration
         public Type SettingType { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
+        // This game's own value while a server's synced value is in use; the .cfg keeps this one.
+        internal string StandInLocalText;
 
         public string GetSerializedValue() => ConfigText.Write(BoxedValue, SettingType);
 

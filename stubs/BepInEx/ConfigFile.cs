@@ -173,7 +173,7 @@ namespace BepInEx.Configuration
                         {
                             text.AppendLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(entry.SettingType)));
                         }
-                        text.AppendLine(entry.Definition.Key + " = " + entry.GetSerializedValue());
+                        text.AppendLine(entry.Definition.Key + " = " + (entry.StandInLocalText ?? entry.GetSerializedValue()));
                         text.AppendLine();
                     }
                     foreach (KeyValuePair<ConfigDefinition, string> orphan in orphans.Where(o => o.Key.Section == section))

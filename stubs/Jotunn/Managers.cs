@@ -393,7 +393,9 @@ namespace Jotunn.Managers
             if (Chainloader.PluginInfos.TryGetValue(guid, out PluginInfo plugin) && plugin.Instance != null
                 && plugin.Instance.Config.ContainsKey(definition))
             {
-                plugin.Instance.Config[definition].SetSerializedValue(value);
+                ConfigEntryBase entry = plugin.Instance.Config[definition];
+                entry.StandInLocalText ??= entry.GetSerializedValue();
+                entry.SetSerializedValue(value);
                 updated.Add(guid);
             }
         }

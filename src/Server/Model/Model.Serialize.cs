@@ -9,8 +9,9 @@ namespace Clans.Server.Model
     /// </summary>
     internal static class ModelYaml
     {
-        private static readonly ISerializer Serializer = new SerializerBuilder().Build();
-        private static readonly IDeserializer Deserializer = new DeserializerBuilder().Build();
+        private static readonly ISerializer Serializer = new SerializerBuilder().WithQuotingNecessaryStrings().Build();
+        // A newer schema's fields are passed over, so ClanStore's schema check can name such a file.
+        private static readonly IDeserializer Deserializer = new DeserializerBuilder().IgnoreUnmatchedProperties().Build();
 
         internal static string Write(ClansWorldState state) => Serializer.Serialize(state);
 

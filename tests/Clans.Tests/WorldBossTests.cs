@@ -1,0 +1,146 @@
+using System;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Clans.Client;
+using Clans.Compat;
+using Clans.Net;
+using Clans.Server;
+using Clans.Server.Model;
+using Clans.Settings;
+using UnityEngine;
+using Xunit;
+
+namespace Clans.Tests
+{
+    public class WorldBossTests
+    {
+        private static readonly string[] SoftDependencies =
+            { ModPresence.StarLevelSystemGuid, ModPresence.EpicLootGuid, ModPresence.ValheimFortressGuid };
+
+        [Fact]
+        public void A_world_boss_fight_runs_in_the_challenge_until_its_boss_is_dead_and_is_won()
+        {
+            using var fight = new Fight();
+            ActivityInstance activity = fight.Begin();
+
+            // The challenge's waves pass one a second; after the last the server has the boss phase.
+            fight.Until(() => activity.State == ActivityState.BossPhase ? activity : null, 400);
+            Assert.Equal(ActivityState.BossPhase, activity.State);
+            Character boss = Assert.Single(Bosses());
+            Assert.True(boss.GetMaxHealth() >= 100f * ClansSettings.Activities.WorldBoss.BossHealthMultiplier);
+
+            activity.BeganUtc -= 600; // the fight has gone on for ten minutes
+            boss.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 1e9f } });
+            fight.Until(() => activity.State == ActivityState.Completed ? activity : null, 200);
+            Assert.Equal(ActivityState.Completed, activity.State);
+        }
+
+        [Fact]
+        public void An_early_win_is_refused_and_a_fight_whose_challenge_is_stopped_is_lost()
+        {
+            using var fight = new Fight();
+            ActivityInstance activity = fight.Begin();
+            string handle = fight.Until(() => activity.FortressHandle != "" ? activity.FortressHandle : null, 100);
+
+            // A win seconds after the fight began is not believed; the boss phase it names is.
+            ClanRequests.Report(Op.ReportWorldBossState, pkg =>
+            {
+                pkg.Write(activity.Id);
+                pkg.Write(ClansSettings.Activities.WorldBoss.Waves);
+                pkg.Write((byte)1);
+                pkg.Write(handle);
+            });
+            TestGame.Frames(5);
+            Assert.Equal(ActivityState.BossPhase, activity.State);
+
+            // The challenge is stopped elsewhere: the player's game reports the fight lost.
+            ValheimFortress.API.StopChallenge(handle);
+            fight.Until(() => activity.State == ActivityState.Failed ? activity : null, 100);
+            Assert.Equal(ActivityState.Failed, activity.State);
+        }
+
+        private static System.Collections.Generic.IEnumerable<Character> Bosses() =>
+            Character.GetAllCharacters().Where(c => c != null && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == "Eikthyr");
+
+        // The soft dependencies present, a boss creature known, the local player in a clan; all undone after.
+        private sealed class Fight : IDisposable
+        {
+            private readonly WorldBossDef def;
+            private readonly string key;
+
+            internal Fight()
+            {
+                TestGame.Start();
+                foreach (string guid in SoftDependencies) Chainloader.PluginInfos[guid] = new PluginInfo();
+                ModPresence.Init();
+                if (ZNetScene.instance.GetPrefab("Eikthyr") == null)
+                {
+                    GameObject holder = new GameObject("_Creatures");
+                    holder.SetActive(false);
+                    GameObject eikthyr = new GameObject("Eikthyr");
+                    eikthyr.transform.SetParent(holder.transform, false);
+                    eikthyr.AddComponent<ZNetView>();
+                    eikthyr.AddComponent<Character>().m_name = "$enemy_eikthyr";
+                    ZNetScene.instance.StandInAddPrefab(eikthyr);
+                }
+                // The world has no global keys here; the boss asks for none.
+                def = ClansSettings.Activities.WorldBoss.Find("eikthyr");
+                key = def.RequiredKey;
+                def.RequiredKey = "";
+                if (!ClanClient.InClan)
+                {
+                    global::Console.instance.StandInType("clans-create Bosshunters");
+                    Until(() => ClanClient.InClan ? "" : null, 40);
+                }
+                global::Console.instance.StandInType("clans-admin activity reset " + ClanStore.State.Clans[ClanClient.Me.ClanId].Name + " WorldBoss");
+                TestGame.Frames(2);
+            }
+
+            // Starts the fight, waits for its totem, stands there and begins it.
+            internal ActivityInstance Begin()
+            {
+                NetResult started = null;
+                ActivityActions.Start(ActivityType.WorldBoss, 0, "eikthyr", r => started = r);
+                // The stand-in scene wakes the totem's marker at once, wherever it is (the game only once a
+                // player is near): the player learns of the activity first, or the marker takes it for over.
+                ClanNet.PumpLoopback();
+                Broadcaster.Flush();
+                ClanNet.PumpLoopback();
+                Assert.True(started.Ok, started.Message());
+                ActivityInstance activity = ClanStore.State.Clans[ClanClient.Me.ClanId].Activities
+                    .Last(a => a.Type == ActivityType.WorldBoss);
+                Player.m_localPlayer.transform.position = new Vector3(activity.TotemX, activity.TotemY, activity.TotemZ);
+                Until(() => activity.TotemPending ? null : activity, 400);
+                Assert.False(activity.TotemPending);
+                // The totem stands on open ground near its marker: the player goes to it.
+                Player.m_localPlayer.transform.position = new Vector3(activity.TotemX, activity.TotemY, activity.TotemZ);
+                NetResult begun = null;
+                ActivityActions.Begin(activity.Id, r => begun = r);
+                Until(() => begun, 20);
+                Assert.True(begun.Ok, begun.Message());
+                return activity;
+            }
+
+            internal T Until<T>(Func<T> done, int frames) where T : class
+            {
+                for (int i = 0; i < frames; i++)
+                {
+                    T result = done();
+                    if (result != null) return result;
+                    TestGame.Frames(1);
+                }
+                return done();
+            }
+
+            public void Dispose()
+            {
+                foreach (ActivityInstance left in ClanStore.State.Clans[ClanClient.Me.ClanId].Activities.ToList())
+                    ActivityService.AdminEnd(left.Id, false);
+                def.RequiredKey = key;
+                foreach (string guid in SoftDependencies) Chainloader.PluginInfos.Remove(guid);
+                ModPresence.Init();
+            }
+        }
+    }
+}
