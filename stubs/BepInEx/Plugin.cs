@@ -65,7 +65,7 @@ namespace BepInEx
         public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
 
-    // Config, Logger and Info are ready before the plug-in's Awake runs (they are set up by the constructor,
+    // Config and Logger are ready before the plug-in's Awake runs (they are set up by the constructor,
     // which AddComponent runs first).
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
@@ -79,12 +79,10 @@ namespace BepInEx
                 info = Chainloader.StandInInfoFor(type, metadata);
             }
             info.Instance = this;
-            Info = info;
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
 
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }

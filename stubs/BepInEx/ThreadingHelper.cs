@@ -1,5 +1,4 @@
 // Stand-in for BepInEx.ThreadingHelper (the BepInEx mod loader is not on these machines).
-using System;
 using UnityEngine;
 
 namespace BepInEx
@@ -22,8 +21,5 @@ namespace BepInEx
                 return instance;
             }
         }
-
-        // Runs the action on the main thread at the next frame (safe to call from any thread).
-        public void StartSyncInvoke(Action action) => StandInLoop.Post(action);
     }
 }

@@ -10,9 +10,7 @@ public class Character : MonoBehaviour
     public enum Faction
     {
         Players,
-        AnimalsVeg,
-        ForestMonsters,
-        Boss
+        ForestMonsters
     }
 
     private static readonly List<Character> s_characters = new List<Character>();
@@ -44,7 +42,6 @@ public class Character : MonoBehaviour
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 
-    public float GetHealth() => m_health;
     public float GetMaxHealth() => m_maxHealth;
     public float GetHealthPercentage() => m_maxHealth > 0f ? m_health / m_maxHealth : 0f;
     public bool IsDead() => m_dead;
@@ -179,7 +176,6 @@ public class Player : Humanoid
 
     public override bool IsPlayer() => true;
     public override bool IsPVPEnabled() => m_pvp;
-    public void SetPVP(bool enabled) => m_pvp = enabled;
 
     public string GetPlayerName() => m_playerName;
     public long GetPlayerID() => m_playerID;

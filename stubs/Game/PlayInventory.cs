@@ -7,7 +7,6 @@ using UnityEngine;
 public class Inventory
 {
     public string m_name;
-    public Sprite m_bkg;
     public Action m_onChanged;
 
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -17,7 +16,6 @@ public class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }

@@ -338,5 +338,4 @@ public class Recipe : ScriptableObject
 
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
 }

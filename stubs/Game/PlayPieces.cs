@@ -7,7 +7,6 @@ using UnityEngine;
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 public interface Interactable
@@ -57,7 +56,6 @@ public class Piece : MonoBehaviour
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
         public bool m_upgraderResource;
     }
 
@@ -340,7 +338,6 @@ public class Container : MonoBehaviour, Interactable
     public enum PrivacySetting
     {
         Private,
-        Group,
         Public
     }
 
@@ -519,11 +516,7 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
-
     public string GetOwnerName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_ownerName, "") : "";
-
-    public string GetHoverName() => m_text + " " + GetOwnerName();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()

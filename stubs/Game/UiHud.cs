@@ -65,7 +65,6 @@ public class EnemyHud : MonoBehaviour
 {
     public class HudData
     {
-        public Character m_character;
         public GameObject m_gui;
         public TMP_Text m_name;
     }
@@ -119,26 +118,21 @@ public class EnemyHud : MonoBehaviour
 
 public class UITooltip : MonoBehaviour
 {
-    private static UITooltip s_current;
-
     public string m_text = "";
-    public string m_topic = "";
     public GameObject m_tooltipPrefab;
 
     public void Set(string topic, string text, RectTransform anchor = null, Vector2 offset = default)
     {
-        m_topic = topic;
         m_text = text;
     }
 
+    // Nothing is drawn, so no tooltip shows.
     public void OnHoverStart(GameObject go)
     {
-        s_current = this;
     }
 
     public static void HideTooltip()
     {
-        s_current = null;
     }
 }
 

@@ -239,9 +239,9 @@ public class InventoryGui : MonoBehaviour
         return Player.m_localPlayer != null ? Player.m_localPlayer.GetInventory() : null;
     }
 
-    private static void MoveItem(ItemDrop.ItemData item, Inventory from, Inventory to)
+    private static void MoveItem(ItemDrop.ItemData item, Inventory from, Inventory to, Vector2i? pos = null)
     {
-        if (item != null && from != null && to != null && from != to && to.AddItem(item))
+        if (item != null && from != null && to != null && from != to && (pos.HasValue ? to.AddItem(item, pos.Value) : to.AddItem(item)))
         {
             from.RemoveItem(item);
         }
@@ -253,7 +253,7 @@ public class InventoryGui : MonoBehaviour
     {
         if (m_dragGo != null)
         {
-            MoveItem(m_dragItem, m_dragInventory, grid.GetInventory());
+            MoveItem(m_dragItem, m_dragInventory, grid.GetInventory(), pos);
             ClearDrag();
             return;
         }

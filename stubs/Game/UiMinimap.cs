@@ -34,12 +34,7 @@ public class Minimap : MonoBehaviour
     public class PinData
     {
         public string m_name;
-        public PinType m_type;
         public Vector3 m_pos;
-        public bool m_save;
-        public bool m_checked;
-        public long m_ownerID;
-        public PlatformUserID m_author;
         public float m_worldSize;
     }
 
@@ -52,6 +47,8 @@ public class Minimap : MonoBehaviour
     public List<PinData> m_pins = new List<PinData>();
     // The world point in the middle of the large map.
     public Vector3 m_mapCenter;
+    // The players the map would draw pins for (nothing is drawn).
+    private readonly List<ZNet.PlayerInfo> m_tempPlayerInfo = new List<ZNet.PlayerInfo>();
 
     private void Awake()
     {
@@ -82,6 +79,11 @@ public class Minimap : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
+        if (ZNet.instance != null)
+        {
+            m_tempPlayerInfo.Clear();
+            ZNet.instance.GetOtherPublicPlayers(m_tempPlayerInfo);
+        }
         if (m_mode == MapMode.Large && Input.GetMouseButtonDown(2) && Chat.instance != null)
         {
             Chat.instance.SendPing(m_mapCenter);
@@ -107,12 +109,7 @@ public class Minimap : MonoBehaviour
         PinData pin = new PinData
         {
             m_pos = pos,
-            m_type = type,
             m_name = name,
-            m_save = save,
-            m_checked = isChecked,
-            m_ownerID = ownerID,
-            m_author = author,
         };
         m_pins.Add(pin);
         return pin;

@@ -17,34 +17,24 @@ public class Terminal : MonoBehaviour
         // Args[0] is the command itself.
         public string[] Args;
         public string ArgsAll;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             int space = line.IndexOf(' ');
             ArgsAll = space < 0 ? "" : line.Substring(space + 1).Trim();
         }
-
-        public int Length => Args.Length;
-
-        public string this[int i] => Args[i];
     }
 
     public class ConsoleCommand
     {
-        public readonly string Command;
-        public readonly string Description;
         private readonly ConsoleEvent m_action;
 
         // Constructing a command registers it (a later one of the same name replaces it).
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
             m_action = action;
             commands[command.ToLowerInvariant()] = this;
         }

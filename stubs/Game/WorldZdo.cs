@@ -23,7 +23,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => UserID + ":" + ID;
 }
 
 public class ZDO

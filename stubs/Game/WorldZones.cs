@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public struct Vector2i : IEquatable<Vector2i>
+public struct Vector2i
 {
     public int x;
     public int y;
@@ -15,12 +15,6 @@ public struct Vector2i : IEquatable<Vector2i>
         this.x = x;
         this.y = y;
     }
-
-    public bool Equals(Vector2i other) => x == other.x && y == other.y;
-    public override bool Equals(object obj) => obj is Vector2i other && Equals(other);
-    public override int GetHashCode() => x * 73856093 ^ y;
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
 }
 
 public struct Vector2s : IEquatable<Vector2s>
@@ -37,8 +31,6 @@ public struct Vector2s : IEquatable<Vector2s>
     public bool Equals(Vector2s other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2s other && Equals(other);
     public override int GetHashCode() => x * 73856093 ^ y;
-    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
-    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
 }
 
 // How many zones around a player are simulated (near) and kept for distant objects (far).
@@ -78,7 +70,6 @@ public class Heightmap
 
     public enum BiomeArea
     {
-        Edge = 1,
         Median = 2,
     }
 

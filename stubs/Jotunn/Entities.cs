@@ -10,34 +10,17 @@ namespace Jotunn.Entities
     // One mod's translations. English tokens go on to the game's Localization (the game runs in English here).
     public class CustomLocalization
     {
-        private readonly Dictionary<string, Dictionary<string, string>> languages = new Dictionary<string, Dictionary<string, string>>();
-
-        public void AddTranslation(string language, string token, string translation)
-        {
-            if (!languages.TryGetValue(language, out Dictionary<string, string> words))
-            {
-                languages[language] = words = new Dictionary<string, string>();
-            }
-            token = token.TrimStart('$');
-            words[token] = translation;
-            if (language == "English")
-            {
-                Localization.instance.StandInAdd(token, translation);
-            }
-        }
-
-        public void AddTranslation(string language, Dictionary<string, string> localization)
-        {
-            foreach (KeyValuePair<string, string> pair in localization)
-            {
-                AddTranslation(language, pair.Key, pair.Value);
-            }
-        }
-
         // A JSON object of "token": "text" pairs.
         public void AddJsonFile(string language, string fileContent)
         {
-            AddTranslation(language, JsonSerializer.Deserialize<Dictionary<string, string>>(fileContent));
+            if (language != "English")
+            {
+                return;
+            }
+            foreach (KeyValuePair<string, string> pair in JsonSerializer.Deserialize<Dictionary<string, string>>(fileContent))
+            {
+                Localization.instance.StandInAdd(pair.Key.TrimStart('$'), pair.Value);
+            }
         }
     }
 
@@ -46,11 +29,9 @@ namespace Jotunn.Entities
         public CustomPrefab(GameObject prefab, bool fixReference)
         {
             Prefab = prefab;
-            FixReference = fixReference;
         }
 
         public GameObject Prefab { get; }
-        public bool FixReference { get; }
     }
 
     public class CustomItem
@@ -58,7 +39,6 @@ namespace Jotunn.Entities
         public CustomItem(GameObject itemPrefab, bool fixReference)
         {
             ItemPrefab = itemPrefab;
-            FixReference = fixReference;
             ItemDrop = itemPrefab != null ? itemPrefab.GetComponent<ItemDrop>() : null;
             if (ItemDrop != null)
             {
@@ -68,7 +48,6 @@ namespace Jotunn.Entities
 
         public CustomItem(GameObject itemPrefab, bool fixReference, ItemConfig itemConfig) : this(itemPrefab, fixReference)
         {
-            ItemConfig = itemConfig;
         }
 
         // A copy of a game prefab (ItemDrop is null when the base does not exist).
@@ -79,8 +58,6 @@ namespace Jotunn.Entities
 
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
-        public bool FixReference { get; }
-        public ItemConfig ItemConfig { get; }
     }
 
     public class CustomPiece
@@ -102,19 +79,13 @@ namespace Jotunn.Entities
     {
         public CustomRecipe(RecipeConfig recipeConfig)
         {
-            RecipeConfig = recipeConfig;
         }
-
-        public RecipeConfig RecipeConfig { get; }
     }
 
     public class CustomItemConversion
     {
         public CustomItemConversion(CookingConversionConfig config)
         {
-            Config = config;
         }
-
-        public CookingConversionConfig Config { get; }
     }
 }

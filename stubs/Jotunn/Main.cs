@@ -1,5 +1,4 @@
 // Stand-in for Jotunn (the Jotunn library is not on these machines): only what Clans calls.
-using System;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -25,10 +24,6 @@ namespace Jotunn
         public static void LogError(object data) => Write(LogLevel.Error, data, Assembly.GetCallingAssembly());
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void LogWarning(object data) => Write(LogLevel.Warning, data, Assembly.GetCallingAssembly());
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void LogInfo(object data) => Write(LogLevel.Info, data, Assembly.GetCallingAssembly());
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void LogDebug(object data) => Write(LogLevel.Debug, data, Assembly.GetCallingAssembly());
 
         private static void Write(LogLevel level, object data, Assembly caller)
         {

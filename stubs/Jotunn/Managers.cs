@@ -155,8 +155,6 @@ namespace Jotunn.Managers
     public class ItemManager
     {
         private readonly List<CustomItem> items = new List<CustomItem>();
-        private readonly List<CustomRecipe> recipes = new List<CustomRecipe>();
-        private readonly List<CustomItemConversion> conversions = new List<CustomItemConversion>();
         private bool inObjectDB;
 
         public static ItemManager Instance { get; } = new ItemManager();
@@ -188,7 +186,7 @@ namespace Jotunn.Managers
                 return false;
             }
             items.Add(customItem);
-            PrefabManager.Instance.AddPrefab(new CustomPrefab(customItem.ItemPrefab, customItem.FixReference));
+            PrefabManager.Instance.AddPrefab(new CustomPrefab(customItem.ItemPrefab, false));
             if (inObjectDB)
             {
                 AddToObjectDB(customItem);
@@ -196,18 +194,10 @@ namespace Jotunn.Managers
             return true;
         }
 
-        // Recipes and cooking conversions are kept; nothing on this host crafts or cooks.
-        public bool AddRecipe(CustomRecipe customRecipe)
-        {
-            recipes.Add(customRecipe);
-            return true;
-        }
+        // Nothing on this host crafts or cooks, so recipes and cooking conversions are taken and dropped.
+        public bool AddRecipe(CustomRecipe customRecipe) => true;
 
-        public bool AddItemConversion(CustomItemConversion customItemConversion)
-        {
-            conversions.Add(customItemConversion);
-            return true;
-        }
+        public bool AddItemConversion(CustomItemConversion customItemConversion) => true;
 
         private void AddToObjectDB(CustomItem item)
         {
@@ -289,7 +279,6 @@ namespace Jotunn.Managers
         private volatile bool playerIsAdmin;
         private ZRoutedRpc registeredOn;
         private bool watching;
-        private bool synchronized;
         private readonly HashSet<string> updated = new HashSet<string>();
 
         public static SynchronizationManager Instance { get; } = new SynchronizationManager();
@@ -381,10 +370,8 @@ namespace Jotunn.Managers
             {
                 var args = new ConfigurationSynchronizationEventArgs
                 {
-                    InitialSynchronization = !synchronized,
                     UpdatedPluginGUIDs = new HashSet<string>(updated)
                 };
-                synchronized = true;
                 updated.Clear();
                 OnConfigurationSynchronized?.Invoke(this, args);
                 return;

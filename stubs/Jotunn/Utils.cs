@@ -21,16 +21,12 @@ namespace Jotunn.Utils
 
     public enum CompatibilityLevel
     {
-        NotEnforced,
         EveryoneMustHaveMod
     }
 
     public enum VersionStrictness
     {
-        None,
-        Major,
-        Minor,
-        Patch
+        Minor
     }
 
     // Declares how strictly both sides of a session must run this plug-in (not checked by the stand-in host).
@@ -39,17 +35,11 @@ namespace Jotunn.Utils
     {
         public NetworkCompatibilityAttribute(CompatibilityLevel enforcment, VersionStrictness versionStrictness)
         {
-            EnforceModOnClients = enforcment;
-            EnforceSameVersion = versionStrictness;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
     }
 
     public class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        public bool InitialSynchronization { get; set; }
         public HashSet<string> UpdatedPluginGUIDs { get; set; } = new HashSet<string>();
     }
 }

@@ -62,24 +62,21 @@ namespace Splatform
     public interface IUser
     {
         PlatformUserID PlatformUserID { get; }
-        string DisplayName { get; }
     }
 
     public sealed class LocalUser : IUser
     {
-        internal LocalUser(PlatformUserID id, string displayName)
+        internal LocalUser(PlatformUserID id)
         {
             PlatformUserID = id;
-            DisplayName = displayName ?? "";
         }
 
         public PlatformUserID PlatformUserID { get; }
-        public string DisplayName { get; }
     }
 
     public sealed class DistributionPlatform
     {
-        public LocalUser LocalUser { get; internal set; } = new LocalUser(PlatformUserID.None, "");
+        public LocalUser LocalUser { get; internal set; } = new LocalUser(PlatformUserID.None);
     }
 
     public static class PlatformManager
@@ -93,7 +90,7 @@ namespace Splatform
             {
                 throw new ArgumentException("A platform user id is written Platform_id, e.g. Steam_76561198000000001: " + platformUserId);
             }
-            DistributionPlatform.LocalUser = new LocalUser(id, displayName);
+            DistributionPlatform.LocalUser = new LocalUser(id);
         }
     }
 }

@@ -10,7 +10,6 @@ namespace TMPro
     [System.Flags]
     public enum FontStyles
     {
-        Normal = 0,
         Bold = 1
     }
 

@@ -5,12 +5,10 @@ namespace UnityEngine.EventSystems
 {
     public interface IPointerEnterHandler
     {
-        void OnPointerEnter(PointerEventData eventData);
     }
 
     public interface IPointerExitHandler
     {
-        void OnPointerExit(PointerEventData eventData);
     }
 
     public interface IPointerDownHandler
@@ -20,12 +18,10 @@ namespace UnityEngine.EventSystems
 
     public interface IDragHandler
     {
-        void OnDrag(PointerEventData eventData);
     }
 
     public interface IEndDragHandler
     {
-        void OnEndDrag(PointerEventData eventData);
     }
 
     public class PointerEventData

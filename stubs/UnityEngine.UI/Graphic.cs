@@ -16,7 +16,6 @@ namespace UnityEngine.UI
     {
         public enum Type
         {
-            Simple,
             Sliced
         }
 

@@ -27,7 +27,6 @@ namespace UnityEngine.UI
     {
         public enum Transition
         {
-            None,
             ColorTint,
             SpriteSwap
         }

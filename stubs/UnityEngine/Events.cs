@@ -15,7 +15,6 @@ namespace UnityEngine.Events
         void IStandInCopied.StandInCopied() => m_listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => m_listeners.Add(call);
-        public void RemoveAllListeners() => m_listeners.Clear();
 
         public void Invoke()
         {

@@ -9,7 +9,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
         HideAndDontSave = 61
     }
 
@@ -70,8 +69,6 @@ namespace UnityEngine
         public override int GetHashCode() => m_id;
 
         public override bool Equals(object other) => ReferenceEquals(this, other);
-
-        public override string ToString() => m_name + " (" + GetType().FullName + ")";
 
         private static bool IsDead(Object o) => ReferenceEquals(o, null) || o.m_destroyed;
 

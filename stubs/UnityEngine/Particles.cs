@@ -4,20 +4,16 @@ namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior
     {
-        StopEmittingAndClear,
-        StopEmitting
+        StopEmittingAndClear
     }
 
     public enum ParticleSystemSimulationSpace
     {
-        Local,
-        World,
-        Custom
+        World
     }
 
     public enum ParticleSystemShapeType
     {
-        Sphere = 0,
         Cone = 4
     }
 
@@ -28,48 +24,28 @@ namespace UnityEngine
 
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
-
         public GradientColorKey(Color col, float time)
         {
-            color = col;
-            this.time = time;
         }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha;
-        public float time;
-
         public GradientAlphaKey(float alpha, float time)
         {
-            this.alpha = alpha;
-            this.time = time;
         }
     }
 
     public class Gradient
     {
-        private GradientColorKey[] m_colorKeys = new GradientColorKey[0];
-        private GradientAlphaKey[] m_alphaKeys = new GradientAlphaKey[0];
-
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            m_colorKeys = colorKeys;
-            m_alphaKeys = alphaKeys;
         }
     }
 
-    // A straight line from (timeStart, valueStart) to (timeEnd, valueEnd).
     public class AnimationCurve
     {
-        internal Vector2 start;
-        internal Vector2 end;
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-            => new AnimationCurve { start = new Vector2(timeStart, valueStart), end = new Vector2(timeEnd, valueEnd) };
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve();
     }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
@@ -77,24 +53,12 @@ namespace UnityEngine
     {
         public struct MinMaxCurve
         {
-            internal float constantMin;
-            internal float constantMax;
-            internal float curveMultiplier;
-            internal AnimationCurve curve;
-
             public MinMaxCurve(float min, float max)
             {
-                constantMin = min;
-                constantMax = max;
-                curveMultiplier = 0f;
-                curve = null;
             }
 
             public MinMaxCurve(float multiplier, AnimationCurve curve)
             {
-                constantMin = constantMax = 0f;
-                curveMultiplier = multiplier;
-                this.curve = curve;
             }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant, constant);
@@ -102,21 +66,12 @@ namespace UnityEngine
 
         public struct MinMaxGradient
         {
-            internal Color colorMin;
-            internal Color colorMax;
-            internal Gradient gradient;
-
             public MinMaxGradient(Color min, Color max)
             {
-                colorMin = min;
-                colorMax = max;
-                gradient = null;
             }
 
             public MinMaxGradient(Gradient gradient)
             {
-                colorMin = colorMax = Color.white;
-                this.gradient = gradient;
             }
         }
 

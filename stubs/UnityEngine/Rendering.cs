@@ -23,7 +23,6 @@ namespace UnityEngine
 
     public enum ColorSpace
     {
-        Gamma = 0,
         Linear = 1
     }
 
@@ -266,7 +265,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public Material sharedMaterial { get; set; }
-        public bool enabled { get; set; } = true;
     }
 
     public class MeshRenderer : Renderer
