@@ -127,7 +127,25 @@ public class ZPackage
     public int GetPos() => (int)m_stream.Position;
 
     // RPC arguments travel by their runtime type and are read back by the handler's parameter types.
-    internal void StandInWriteArg(object arg)
+    internal void StandInWriteArgs(object[] args)
+    {
+        foreach (object arg in args)
+        {
+            WriteArg(arg);
+        }
+    }
+
+    internal object[] StandInReadArgs(Type[] types)
+    {
+        var args = new object[types.Length];
+        for (int i = 0; i < args.Length; i++)
+        {
+            args[i] = ReadArg(types[i]);
+        }
+        return args;
+    }
+
+    private void WriteArg(object arg)
     {
         switch (arg)
         {
@@ -151,7 +169,7 @@ public class ZPackage
         }
     }
 
-    internal object StandInReadArg(Type type)
+    private object ReadArg(Type type)
     {
         if (type == typeof(int)) return ReadInt();
         if (type == typeof(uint)) return ReadUInt();

@@ -106,10 +106,7 @@ public class ZRpc
     {
         var pkg = new ZPackage();
         pkg.Write(method);
-        foreach (object p in parameters)
-        {
-            pkg.StandInWriteArg(p);
-        }
+        pkg.StandInWriteArgs(parameters);
         m_socket.Send(pkg.GetArray());
     }
 
@@ -121,12 +118,7 @@ public class ZRpc
         {
             return;
         }
-        var args = new object[f.Types.Length];
-        for (int i = 0; i < args.Length; i++)
-        {
-            args[i] = pkg.StandInReadArg(f.Types[i]);
-        }
-        f.Call(this, args);
+        f.Call(this, pkg.StandInReadArgs(f.Types));
     }
 }
 
@@ -159,10 +151,7 @@ public class ZRoutedRpc
         pkg.Write(m_id);
         pkg.Write(targetPeerID);
         pkg.Write(methodName);
-        foreach (object p in parameters)
-        {
-            pkg.StandInWriteArg(p);
-        }
+        pkg.StandInWriteArgs(parameters);
         byte[] data = pkg.GetArray();
         if (targetPeerID == m_id || targetPeerID == Everybody)
         {
@@ -227,11 +216,6 @@ public class ZRoutedRpc
         {
             return;
         }
-        var args = new object[f.Types.Length];
-        for (int i = 0; i < args.Length; i++)
-        {
-            args[i] = pkg.StandInReadArg(f.Types[i]);
-        }
-        f.Call(sender, args);
+        f.Call(sender, pkg.StandInReadArgs(f.Types));
     }
 }

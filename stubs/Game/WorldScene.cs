@@ -75,17 +75,8 @@ public class ZNetView : MonoBehaviour
             return;
         }
         var pkg = new ZPackage();
-        foreach (object p in parameters)
-        {
-            pkg.StandInWriteArg(p);
-        }
-        var read = new ZPackage(pkg.GetArray());
-        var args = new object[f.Types.Length];
-        for (int i = 0; i < args.Length; i++)
-        {
-            args[i] = read.StandInReadArg(f.Types[i]);
-        }
-        f.Call(ZDOMan.GetSessionID(), args);
+        pkg.StandInWriteArgs(parameters);
+        f.Call(ZDOMan.GetSessionID(), new ZPackage(pkg.GetArray()).StandInReadArgs(f.Types));
     }
 }
 
