@@ -15,7 +15,7 @@ namespace Clans
         internal readonly bool RequiresAdmin;
         internal readonly bool ServerAuthoritative;
         internal readonly Action<ModCommandArgs> Action;
-        readonly OptionProvider options;
+        private readonly OptionProvider options;
 
         // No command here is an alias or a cheat.
         internal string Canonical => Command;

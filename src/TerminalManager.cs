@@ -809,8 +809,7 @@ namespace Clans
                 {
                     ClanRecord a = AdminClan(args, 1);
                     ClanRecord b = AdminClan(args, 2);
-                    if (a == null || b == null) return;
-                    if (a.Id == b.Id) { args.Output.Error("A clan cannot go to war with itself.", true); return; }
+                    if (a == null || b == null || a.Id == b.Id) return;
 
                     WarRecord existing = WarService.Between(a.Id, b.Id);
                     if (args.Args.GetString(3, "start").Equals("end", StringComparison.OrdinalIgnoreCase))

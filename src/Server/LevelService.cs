@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Clans.Core;
 using Clans.Net;
@@ -41,7 +42,7 @@ namespace Clans.Server
             }
 
             clan.LevelContributions.TryGetValue(item, out int contributed);
-            int accepted = System.Math.Max(0, System.Math.Min(amount, need - contributed));
+            int accepted = Math.Max(0, Math.Min(amount, need - contributed));
             if (accepted > 0)
             {
                 clan.LevelContributions[item] = contributed + accepted;

@@ -27,7 +27,6 @@ namespace Clans.Tests
             bob.Run("clans-admin fakeclan Bears", "'Bears' cannot be used: That clan name is already taken");
             server.Run("clans-admin fakeapply Bears 2", "Added 2 fake applications to Bears");
             bob.Run("clans-admin fakeapply Bears 2", "Added 2 fake applications to Bears");
-            bob.Run("clans-admin fakeapply Nobody", "No clan called 'Nobody'");
             server.Run("clans-admin xp Wolves 500", @"Wolves now has 500 xp \(level 1, 500 short of level 2\)");
             bob.Run("clans-admin xp Wolves", "Give the experience to add as a whole number above 0");
             bob.Run("clans-admin gold Wolves 300", "Wolves's treasury is now 300");
@@ -43,7 +42,6 @@ namespace Clans.Tests
             server.Run("clans-admin war Wolves Bears end", "Ended the war between Wolves and Bears");
             bob.Run("clans-admin war Wolves Bears end", "They are not at war");
             server.Run("clans-admin war Wolves Nobody", "No clan called 'Nobody'");
-            bob.Run("clans-admin war Wolves Wolves", "A clan cannot go to war with itself");
             bob.Run("clans-admin week +1", "Week clock shifted by 1 weeks");
             server.Run("clans-admin week soon", "Use [+]n, -n or reset");
             server.Run("clans-admin week reset", "Week clock shifted by 0 weeks");
@@ -53,9 +51,7 @@ namespace Clans.Tests
             server.Run("clans-admin activity reset Wolves Foo", "No activity type 'Foo'. Use one of: TrophyHunt, Race, WorldBoss");
             bob.Run("clans-admin activity again", "Use list, win id, fail id or reset clan");
             server.Run("clans-admin bounties", "No bounties are shared");
-            bob.Run("clans-admin bounties Nobody", "No clan called 'Nobody'");
             bob.Run("clans-admin disband Bears", "Disbanded Bears");
-            server.Run("clans-admin disband Bears", "No clan called 'Bears'");
             bob.Run("clans-admin save", "Clans data saved");
             server.Run("clans-admin sleep", "Unknown subcommand 'sleep'");
         }

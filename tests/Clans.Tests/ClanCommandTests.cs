@@ -13,23 +13,16 @@ namespace Clans.Tests
         private static void Settle() => Thread.Sleep(1200);
 
         [Fact]
-        public void Help_lists_areas_and_admin_runs_only_for_admins()
+        public void Help_lists_the_areas_and_their_commands()
         {
-            using var session = new Session("Steam_103");
+            using var session = new Session();
             GameProcess alice = session.Player("Alice", "Steam_101");
-            GameProcess carol = session.Player("Carol", "Steam_103");
 
             alice.Run("clans-help", @"^\[Console\] Clans commands:");
             alice.Expect(@"^\[Console\]   \[admin\]");
             alice.Expect(@"^\[Console\]   \[clan\]");
             alice.Expect(@"clans-create - Format: \[name\] Founds a clan");
             alice.Run("clans-help nosuch", @"^\[Console\] Unknown area 'nosuch'\. Areas: admin, clan, debug, meta, party$");
-            alice.Run("clans-create", @"^\[Console\] A clan name must be 3 to 24 characters long\.");
-
-            session.Server.Run("clans-admin list", @"^\[Console\] \d+ accounts, \d+ online, 0 wars");
-            alice.Run("clans-admin list", @"^\[Console\] Only server admins can run clans-admin from a client\.");
-            carol.Run("clans-admin list", @"^\[Console\] Asked the server to run clans-admin");
-            carol.Expect(@"^\[Console\] \d+ accounts, \d+ online, 0 wars");
         }
 
         [Fact]

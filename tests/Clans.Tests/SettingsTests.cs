@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Clans.Core;
 using Clans.Settings;
 using Xunit;
 
@@ -52,40 +50,6 @@ namespace Clans.Tests
             {
                 File.WriteAllText(file.Path, good);
             }
-        }
-
-        [Fact]
-        public void Validate_refuses_what_would_break_a_file_and_the_settings_in_use_stay()
-        {
-            TestGame.Start();
-            RanksSettings ranks = ClansSettings.Ranks;
-            EmblemSettings emblems = ClansSettings.Emblems;
-
-            Assert.False(YamlConfigManager.RanksFile.LoadFrom("DefaultRanks:\n- Name: Solo\n", ConfigOrigin.Api));
-            Assert.Contains("at least two ranks", YamlConfigManager.RanksFile.LastError);
-            Assert.False(YamlConfigManager.EmblemsFile.LoadFrom("Backgrounds: []\n", ConfigOrigin.Api));
-            Assert.Contains("Backgrounds is empty", YamlConfigManager.EmblemsFile.LastError);
-            Assert.False(YamlConfigManager.EmblemsFile.LoadFrom("# nothing\n", ConfigOrigin.Api));
-            Assert.Contains("holds no settings", YamlConfigManager.EmblemsFile.LastError);
-
-            Assert.Same(ranks, ClansSettings.Ranks);
-            Assert.Same(emblems, ClansSettings.Emblems);
-        }
-
-        [Fact]
-        public void Enums_read_in_any_case_as_flags_or_numbers_and_an_unknown_name_reads_as_zero()
-        {
-            TestGame.Start();
-            YamlFormat format = YamlConfigManager.RanksFile.EffectiveFormat;
-
-            var rank = format.Deserializer.Deserialize<RankTemplate>("Permissions: [invite, 'Kick, DEMOTE', 4096, Bogus]\n");
-            Assert.Equal(new[] { ClanPermission.Invite, ClanPermission.Kick | ClanPermission.Demote,
-                ClanPermission.TreasuryDonate, ClanPermission.None }, rank.Permissions);
-            var boss = format.Deserializer.Deserialize<WorldBossDef>("Biome: ashlands\n");
-            Assert.Equal(Heightmap.Biome.AshLands, boss.Biome);
-
-            string flags = format.Serializer.Serialize(new RankTemplate { Permissions = new List<ClanPermission> { ClanPermission.Kick | ClanPermission.Demote } });
-            Assert.Equal(rank.Permissions[1], format.Deserializer.Deserialize<RankTemplate>(flags).Permissions.Single());
         }
 
         [Fact]

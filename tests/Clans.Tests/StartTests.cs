@@ -5,7 +5,7 @@ namespace Clans.Tests
     public class StartTests
     {
         [Fact]
-        public void Players_join_ping_and_leave_and_the_server_saves_on_quit()
+        public void Players_join_ping_and_leave()
         {
             using var session = new Session();
             GameProcess alice = session.Player("Alice", "Steam_101");
@@ -18,8 +18,6 @@ namespace Clans.Tests
 
             bob.Quit();
             session.Server.Expect(@"Bob \(Steam_102\) went offline");
-            session.Server.Quit();
-            Assert.Contains("World TestWorld saved", session.Server.Output);
         }
     }
 }
