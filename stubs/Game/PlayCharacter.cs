@@ -332,7 +332,7 @@ public class Player : Humanoid
     }
 
     // The host's local player: a Player with the character's id and saved custom data, holding the
-    // given items (a made-up item prefab for a name ObjectDB lacks), then spawned.
+    // given items (those ObjectDB knows), then spawned.
     public static Player StandInSpawnLocal(string characterName, IEnumerable<KeyValuePair<string, int>> items)
     {
         PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
@@ -357,7 +357,12 @@ public class Player : Humanoid
         {
             foreach (KeyValuePair<string, int> entry in items)
             {
-                GameObject prefab = ObjectDB.instance.StandInMakeItem(entry.Key);
+                GameObject prefab = ObjectDB.instance.GetItemPrefab(entry.Key);
+                if (prefab == null)
+                {
+                    Debug.LogWarning("No item " + entry.Key + " in this game; " + characterName + " has none");
+                    continue;
+                }
                 ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
                 item.m_dropPrefab = prefab;
                 item.m_stack = entry.Value;

@@ -249,12 +249,11 @@ public class ObjectDB : MonoBehaviour
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
 
-    // Made-up items (StandInMakeItem) live under this inactive object, so they never wake up.
-    private GameObject m_standInPrefabs;
-
+    // The game's items (the stand-in world's placeholders) are here from the start.
     private void Awake()
     {
         instance = this;
+        m_items.AddRange(StandInContent.Prefabs.FindAll(prefab => prefab.GetComponent<ItemDrop>() != null));
     }
 
     private void OnDestroy()
@@ -296,31 +295,6 @@ public class ObjectDB : MonoBehaviour
         {
             m_items.Add(prefab);
         }
-    }
-
-    // The item prefab of that name, made as a plain stackable material when the game has none.
-    public GameObject StandInMakeItem(string prefabName)
-    {
-        GameObject existing = GetItemPrefab(prefabName);
-        if (existing != null)
-        {
-            return existing;
-        }
-        if (m_standInPrefabs == null)
-        {
-            m_standInPrefabs = new GameObject("StandInItemPrefabs");
-            m_standInPrefabs.SetActive(false);
-            DontDestroyOnLoad(m_standInPrefabs);
-        }
-        GameObject prefab = new GameObject(prefabName);
-        prefab.transform.SetParent(m_standInPrefabs.transform, false);
-        ItemDrop drop = prefab.AddComponent<ItemDrop>();
-        drop.m_itemData.m_dropPrefab = prefab;
-        drop.m_itemData.m_shared.m_name = "$item_" + prefabName.ToLowerInvariant();
-        // One stack size for every made-up item: roomy enough for test amounts of coins.
-        drop.m_itemData.m_shared.m_maxStackSize = 999;
-        m_items.Add(prefab);
-        return prefab;
     }
 }
 

@@ -88,9 +88,11 @@ public class ZNetScene : MonoBehaviour
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly HashSet<ZDO> m_noInstance = new HashSet<ZDO>();
 
+    // The game's networked prefabs (the stand-in world's placeholders) are here from the start.
     private void Awake()
     {
         instance = this;
+        StandInContent.Prefabs.FindAll(prefab => prefab.GetComponent<ZNetView>() != null).ForEach(StandInAddPrefab);
     }
 
     private void OnDestroy()

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Clans.Client;
+using Clans.Gameplay;
 using Clans.Net;
 using Clans.Server;
 using Clans.Server.Model;
 using Clans.Settings;
+using UnityEngine;
 using Xunit;
 
 namespace Clans.Tests
@@ -69,8 +71,11 @@ namespace Clans.Tests
             Refused("$clans_err_feast_storage_short", done => ClientActions.BuyFeast(meadows, true, done));
             Assert.Equal(750, clan.Treasury);
             Assert.True(StorageService.TryAddShared(clan, Items(("CookedMeat", 10), ("CookedDeerMeat", 10), ("Carrot", 20)), out _));
-            // The server takes the cost; the host has no feast prefab to set out, so the client reports that.
-            Refused("$clans_err_feast_place", done => ClientActions.BuyFeast(meadows, true, done));
+            // The server takes the cost and the player's game sets the feast out in front of the player.
+            Assert.True(Answer(done => ClientActions.BuyFeast(meadows, true, done)).Ok);
+            Assert.Contains(ZNetScene.instance.m_instances.Values, view => view != null && view.GetComponent<GuildFeast>() != null
+                && Utils.GetPrefabName(view.gameObject) == "Clans_GuildFeast_Meadows"
+                && Vector3.Distance(view.transform.position, Player.m_localPlayer.transform.position) < 3f);
             Assert.Equal(250, clan.Treasury);
             Assert.Equal(StorageService.TakeResult.Short, StorageService.TryTakeShared(clan, new Dictionary<string, int> { ["Carrot"] = 1 }, out _));
 
@@ -103,10 +108,7 @@ namespace Clans.Tests
         private static void Give(params (string Name, int Amount)[] items)
         {
             foreach ((string name, int amount) in items)
-            {
-                ObjectDB.instance.StandInMakeItem(name);
                 RewardClient.GiveItem(name, amount);
-            }
         }
 
         private static List<ItemDrop.ItemData> Items(params (string Name, int Amount)[] items)
@@ -114,7 +116,7 @@ namespace Clans.Tests
             var list = new List<ItemDrop.ItemData>();
             foreach ((string name, int amount) in items)
             {
-                UnityEngine.GameObject prefab = ObjectDB.instance.StandInMakeItem(name);
+                GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
                 ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
                 item.m_dropPrefab = prefab;
                 item.m_stack = amount;

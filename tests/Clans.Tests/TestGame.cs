@@ -33,13 +33,6 @@ namespace Clans.Tests
             main.AddComponent<ObjectDB>();
             main.AddComponent<ZNetScene>();
             main.AddComponent<ZoneSystem>();
-            // The host has none of the game's prefabs; the activity totems copy its wooden chest (a plain one here).
-            GameObject vanilla = new GameObject("_VanillaPrefabs");
-            vanilla.SetActive(false);
-            GameObject chest = new GameObject("piece_chest_wood");
-            chest.transform.SetParent(vanilla.transform, false);
-            chest.AddComponent<ZNetView>();
-            ZNetScene.instance.StandInAddPrefab(chest);
             PrefabManager.StandInFireVanillaPrefabsAvailable();
             ItemManager.StandInFireItemsRegistered();
             Game.StandInStart(Character);
