@@ -83,7 +83,7 @@ namespace Clans.Tests
         }
 
         [Fact]
-        public void Items_json_that_does_not_parse_or_names_no_positive_amount_is_refused_on_the_server()
+        public void Storage_items_from_a_plugin_are_parsed_then_stored_by_the_storage_rules_on_the_server()
         {
             TestGame.Start();
             Console.instance.StandInType("clans-admin fakeclan Api_Store 1");
@@ -97,9 +97,18 @@ namespace Clans.Tests
                 Assert.False(API.AddStorageItems(clan, items, "test", out error), items);
                 Assert.Equal("badItems", error);
             }
-            // A well-formed list gets past the parse to the storage itself.
+            // A well-formed list gets past the parse to the storage itself: the game's items are stored
+            // once the clan has a shared tab; one that no game defines refuses the whole list.
             Assert.False(API.TakeStorageItems(clan, "{\"Wood\": 2}", "test", out string refused));
             Assert.Equal("notEnough", refused);
+            Assert.False(API.AddStorageItems(clan, "{\"Wood\": 5}", "test", out refused));
+            Assert.Equal("noRoom", refused);
+            ClanRules.ClanByName("Api Store").Storage.SharedTabs.Add("");
+            Assert.True(API.AddStorageItems(clan, "{\"Wood\": 5}", "test", out refused), refused);
+            Assert.False(API.AddStorageItems(clan, "{\"Wood\": 5, \"MadeUpThing\": 1}", "test", out refused));
+            Assert.Equal("unknownItem", refused);
+            Assert.True(API.TakeStorageItems(clan, "{\"Wood\": 5}", "test", out refused), refused);
+            Assert.False(API.TakeStorageItems(clan, "{\"Wood\": 1}", "test", out refused));
         }
 
         // A clanmate who is offline is on no roster, but the player's clan detail lists them, as the server does.
