@@ -1,6 +1,8 @@
-// Stand-in for BepInEx.Bootstrap (the BepInEx mod loader is not on these machines): loads the plug-ins the host names.
+// Stand-in for BepInEx.Bootstrap (the BepInEx mod loader is not on these machines): loads the plug-ins the host names
+// and those in the game's BepInEx/plugins folder.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
@@ -11,6 +13,16 @@ namespace BepInEx.Bootstrap
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
+        // The plug-in assemblies loaded from a plugins folder, by name: code that names one (Type.GetType("X, Name"))
+        // finds it, as in the game, where every assembly BepInEx loads is found by its name.
+        private static readonly Dictionary<string, Assembly> s_loaded = new Dictionary<string, Assembly>();
+
+        static Chainloader()
+        {
+            AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
+                s_loaded.TryGetValue(new AssemblyName(e.Name).Name ?? "", out Assembly found) ? found : null;
+        }
+
         internal static PluginInfo StandInInfoFor(Type type, BepInPlugin metadata) => new PluginInfo
         {
             Metadata = metadata,
@@ -18,20 +30,25 @@ namespace BepInEx.Bootstrap
             Incompatibilities = type.GetCustomAttributes<BepInIncompatibility>(true).ToList()
         };
 
-        // Creates every [BepInPlugin] class of these assemblies (and of the stand-ins: Jotunn) on its own
-        // GameObject, after the plug-ins it depends on. A plug-in whose hard dependency is missing, or that
-        // is incompatible with a loaded one, is skipped as BepInEx does.
-        public static void StandInLoad(params Assembly[] assemblies)
+        public static void StandInLoad(params Assembly[] assemblies) => StandInLoad("", assemblies);
+
+        // Creates every [BepInPlugin] class of these assemblies, of the dlls in the game's BepInEx/plugins folder
+        // and of the stand-ins (Jotunn, and the other plug-ins' stand-ins that mods names: the host's --mods option,
+        // e.g. "StarLevelSystem,ValheimFortress") on its own GameObject, after the plug-ins it depends on. A plug-in
+        // whose hard dependency is missing, or that is incompatible with a loaded one, is skipped as BepInEx does.
+        public static void StandInLoad(string mods, params Assembly[] assemblies)
         {
             _ = ThreadingHelper.Instance;
+            var installed = new HashSet<string>((mods ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
             var pending = new List<PluginInfo>();
             var types = new Dictionary<PluginInfo, Type>();
-            foreach (Assembly assembly in new[] { typeof(Chainloader).Assembly }.Concat(assemblies).Distinct())
+            foreach (Assembly assembly in new[] { typeof(Chainloader).Assembly }.Concat(assemblies).Concat(PluginFolder()).Distinct())
             {
                 foreach (Type type in LoadableTypes(assembly))
                 {
                     BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
                     if (metadata == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)
+                        || (assembly == typeof(Chainloader).Assembly && type != typeof(Jotunn.Main) && !installed.Remove(metadata.Name))
                         || PluginInfos.ContainsKey(metadata.GUID) || pending.Any(p => p.Metadata.GUID == metadata.GUID))
                     {
                         continue;
@@ -69,6 +86,21 @@ namespace BepInEx.Bootstrap
             foreach (PluginInfo info in pending)
             {
                 Log(LogLevel.Error, "Skipping " + info + ": its dependencies form a cycle");
+            }
+            foreach (string name in installed)
+            {
+                Log(LogLevel.Error, "No plug-in stand-in called " + name);
+            }
+        }
+
+        private static IEnumerable<Assembly> PluginFolder()
+        {
+            string folder = Path.Combine(Paths.BepInExRootPath, "plugins");
+            foreach (string file in Directory.Exists(folder) ? Directory.GetFiles(folder, "*.dll") : new string[0])
+            {
+                Assembly assembly = Assembly.LoadFrom(file);
+                s_loaded[assembly.GetName().Name] = assembly;
+                yield return assembly;
             }
         }
 

@@ -243,6 +243,14 @@ public class ZNet : MonoBehaviour
             {
                 peer.m_characterID = pkg.ReadZDOID();
                 peer.m_refPos = pkg.ReadVector3();
+                // The character's ZDO is on the server with its player id, as the game's ZDO sync has it there.
+                long playerID = pkg.ReadLong();
+                if (!peer.m_characterID.IsNone() && ZDOMan.instance != null)
+                {
+                    ZDO zdo = ZDOMan.instance.GetZDO(peer.m_characterID) ?? new ZDO { m_uid = peer.m_characterID };
+                    zdo.Set(ZDOVars.s_playerID, playerID);
+                    ZDOMan.instance.m_objectsByID[zdo.m_uid] = zdo;
+                }
             });
             return;
         }
@@ -320,6 +328,7 @@ public class ZNet : MonoBehaviour
                 var state = new ZPackage();
                 state.Write(m_characterID);
                 state.Write(GetReferencePosition());
+                state.Write(Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L);
                 m_peers[0].m_rpc.Invoke("StandInPlayerState", state);
             }
             return;
@@ -426,6 +435,7 @@ public class ZNet : MonoBehaviour
         ((StandInSocket)peer.m_socket).Close();
         if (m_isServer)
         {
+            ZDOMan.instance?.m_objectsByID.Remove(peer.m_characterID);
             Debug.Log($"Player {peer.m_playerName} ({peer.m_socket.GetHostName()}) disconnected");
         }
         else if (!m_shuttingDown)

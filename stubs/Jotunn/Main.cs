@@ -27,7 +27,9 @@ namespace Jotunn
 
         private static void Write(LogLevel level, object data, Assembly caller)
         {
-            PluginInfo plugin = Chainloader.PluginInfos.Values.FirstOrDefault(p => p.Instance != null && p.Instance.GetType().Assembly == caller);
+            // Jotunn's own lines come from the assembly it shares with the other plug-ins' stand-ins.
+            PluginInfo plugin = caller == typeof(Main).Assembly ? null
+                : Chainloader.PluginInfos.Values.FirstOrDefault(p => p.Instance != null && p.Instance.GetType().Assembly == caller);
             ManualLogSource.StandInWrite(level, plugin != null ? plugin.Metadata.Name : Main.ModName, data);
         }
     }

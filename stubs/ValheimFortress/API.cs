@@ -1,10 +1,11 @@
 // Stand-in for the Valheim Fortress plug-in's API (its challenges of creature waves; the plug-in is not on these
-// machines): only what Clans calls. It answers IsAvailable as the plug-in would, by whether it is loaded. A
-// challenge runs plainly: each phase's creatures are put into the world at the spawn points, the next phase
-// comes once they are all gone, and the challenge is completed when the last phase's creatures are dead. Only
-// the final phase names its creatures; the stand-in has no creature tables for the biome's waves, so those
-// phases spawn nothing and pass one per state read.
+// machines): only what Clans calls, and the plug-in, installed with the host's --mods ValheimFortress. It answers
+// IsAvailable as the plug-in would, by whether it is loaded. A challenge runs plainly: each phase's creatures are
+// put into the world at the spawn points, the next phase comes once they are all gone, and the challenge is
+// completed when the last phase's creatures are dead. Only the final phase names its creatures; the stand-in has
+// no creature tables for the biome's waves, so those phases spawn nothing and pass one per state read.
 using System.Collections.Generic;
+using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using UnityEngine;
@@ -62,9 +63,14 @@ namespace ValheimFortress
         public int Alive;
     }
 
+    [BepInPlugin(API.PluginGuid, "ValheimFortress", "1.0.0")]
+    public class ValheimFortressPlugin : BaseUnityPlugin
+    {
+    }
+
     public static class API
     {
-        private const string PluginGuid = "MidnightsFX.ValheimFortress";
+        internal const string PluginGuid = "MidnightsFX.ValheimFortress";
 
         private sealed class Run
         {
@@ -207,7 +213,9 @@ namespace ValheimFortress
                     go.SetActive(true);
                     spawned++;
                     Character creature = go.GetComponent<Character>();
-                    // Stars and modifiers have nothing to act on here; the health multiplier does.
+                    // Stars have nothing to act on here; modifiers do where Star Level System is installed, and the
+                    // health multiplier does.
+                    StarLevelSystem.API.StandInSetModifiers(creature, entry.Modifiers?.Boss);
                     if (entry.HealthMultiplier > 0f)
                     {
                         creature.SetMaxHealth(creature.GetMaxHealth() * entry.HealthMultiplier);
