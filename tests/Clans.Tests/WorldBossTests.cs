@@ -1,9 +1,6 @@
 using System;
 using System.Linq;
-using BepInEx;
-using BepInEx.Bootstrap;
 using Clans.Client;
-using Clans.Compat;
 using Clans.Net;
 using Clans.Server;
 using Clans.Server.Model;
@@ -15,11 +12,8 @@ namespace Clans.Tests
 {
     public class WorldBossTests
     {
-        private static readonly string[] SoftDependencies =
-            { ModPresence.StarLevelSystemGuid, ModPresence.EpicLootGuid, ModPresence.ValheimFortressGuid };
-
         [Fact]
-        public void A_world_boss_fight_runs_in_the_challenge_until_its_boss_is_dead_and_is_won()
+        public void A_world_boss_fight_runs_in_the_challenge_until_its_boss_is_dead_and_is_won_with_magic_rewards()
         {
             using var fight = new Fight();
             ActivityInstance activity = fight.Begin();
@@ -29,11 +23,16 @@ namespace Clans.Tests
             Assert.Equal(ActivityState.BossPhase, activity.State);
             Character boss = Assert.Single(Bosses());
             Assert.True(boss.GetMaxHealth() >= 100f * ClansSettings.Activities.WorldBoss.BossHealthMultiplier);
+            // The boss came with modifiers picked from Star Level System's boss modifiers.
+            Assert.NotEmpty(StarLevelSystem.API.StandInModifiers(boss));
+            Assert.All(StarLevelSystem.API.StandInModifiers(boss), m => Assert.Contains(m, StarLevelSystem.API.GetPossibleModifiers(2)));
 
             activity.BeganUtc -= 600; // the fight has gone on for ten minutes
             boss.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 1e9f } });
             fight.Until(() => activity.State == ActivityState.Completed ? activity : null, 200);
             Assert.Equal(ActivityState.Completed, activity.State);
+            // The reward's magic item reaches the player's inventory rolled by Epic Loot.
+            Assert.NotNull(fight.Until(() => Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(EpicLoot.API.IsMagicItem), 100));
         }
 
         [Fact]
@@ -63,7 +62,7 @@ namespace Clans.Tests
         private static System.Collections.Generic.IEnumerable<Character> Bosses() =>
             Character.GetAllCharacters().Where(c => c != null && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == "Eikthyr");
 
-        // The soft dependencies present, a boss creature known, the local player in a clan; all undone after.
+        // The soft dependencies installed, a boss creature and reward gear known, the local player in a clan; undone after.
         private sealed class Fight : IDisposable
         {
             private readonly WorldBossDef def;
@@ -71,19 +70,9 @@ namespace Clans.Tests
 
             internal Fight()
             {
-                TestGame.Start();
-                foreach (string guid in SoftDependencies) Chainloader.PluginInfos[guid] = new PluginInfo();
-                ModPresence.Init();
-                if (ZNetScene.instance.GetPrefab("Eikthyr") == null)
-                {
-                    GameObject holder = new GameObject("_Creatures");
-                    holder.SetActive(false);
-                    GameObject eikthyr = new GameObject("Eikthyr");
-                    eikthyr.transform.SetParent(holder.transform, false);
-                    eikthyr.AddComponent<ZNetView>();
-                    eikthyr.AddComponent<Character>().m_name = "$enemy_eikthyr";
-                    ZNetScene.instance.StandInAddPrefab(eikthyr);
-                }
+                Mods.Install("StarLevelSystem,ValheimFortress");
+                Mods.Creature("Eikthyr");
+                Mods.Gear(ClansSettings.Activities.MagicItemPools["Meadows"]);
                 // The world has no global keys here; the boss asks for none.
                 def = ClansSettings.Activities.WorldBoss.Find("eikthyr");
                 key = def.RequiredKey;
@@ -138,8 +127,7 @@ namespace Clans.Tests
                 foreach (ActivityInstance left in ClanStore.State.Clans[ClanClient.Me.ClanId].Activities.ToList())
                     ActivityService.AdminEnd(left.Id, false);
                 def.RequiredKey = key;
-                foreach (string guid in SoftDependencies) Chainloader.PluginInfos.Remove(guid);
-                ModPresence.Init();
+                Mods.Uninstall();
             }
         }
     }
