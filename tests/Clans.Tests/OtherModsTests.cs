@@ -23,7 +23,6 @@ namespace Clans.Tests
         public void A_members_bounty_reaches_the_clanmates_game_and_the_list_and_its_targets_death_credits_it()
         {
             using var mate = new Clanmate("");
-            Mods.Creature("Troll");
             // Tester shares and announces bounties (the large map's switch, the .cfg).
             ClansConfig.ShareBounties.Value = ClansConfig.AnnounceBounties.Value = true;
             try
@@ -51,7 +50,6 @@ namespace Clans.Tests
             using var mate = new Clanmate("ItemFavoriteFramework");
             Mods.Until(() => AdminTests.Typed("clans-party-invite Bob").Contains("Invitation sent"));
             mate.Settled("clans-party-accept", "Accepted Tester's invitation");
-            Mods.Gear(ClansSettings.Activities.MagicItemPools["Meadows"]);
 
             // A World Boss fight of the two is won: each has a magic item to roll for.
             ClanRecord clan = ClanStore.State.Clans[ClanClient.Me.ClanId];
@@ -101,35 +99,6 @@ namespace Clans.Tests
                 if (Chainloader.PluginInfos.Remove(guid, out PluginInfo info)) UnityEngine.Object.Destroy(info.Instance.gameObject);
             }
             ModPresence.Init();
-        }
-
-        // A blank creature, where the game's own is not there.
-        internal static void Creature(string name)
-        {
-            if (ZNetScene.instance.GetPrefab(name) != null) return;
-            GameObject holder = new GameObject("_Creatures");
-            holder.SetActive(false);
-            GameObject creature = new GameObject(name);
-            creature.transform.SetParent(holder.transform, false);
-            creature.AddComponent<ZNetView>();
-            creature.AddComponent<Character>().m_name = "$enemy_" + name.ToLowerInvariant();
-            ZNetScene.instance.StandInAddPrefab(creature);
-        }
-
-        // Blank gear (one to a stack), where the game's own is not there.
-        internal static void Gear(System.Collections.Generic.IEnumerable<string> names)
-        {
-            GameObject holder = new GameObject("_Gear");
-            holder.SetActive(false);
-            foreach (string name in names.Where(n => ObjectDB.instance.GetItemPrefab(n) == null))
-            {
-                GameObject item = new GameObject(name);
-                item.transform.SetParent(holder.transform, false);
-                ItemDrop drop = item.AddComponent<ItemDrop>();
-                drop.m_itemData.m_dropPrefab = item;
-                drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
-                ObjectDB.instance.StandInAddItem(item);
-            }
         }
 
         // Runs this game until done, while players in other processes go on.

@@ -62,7 +62,7 @@ namespace Clans.Tests
         private static System.Collections.Generic.IEnumerable<Character> Bosses() =>
             Character.GetAllCharacters().Where(c => c != null && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == "Eikthyr");
 
-        // The soft dependencies installed, a boss creature and reward gear known, the local player in a clan; undone after.
+        // The soft dependencies installed, the local player in a clan; undone after.
         private sealed class Fight : IDisposable
         {
             private readonly WorldBossDef def;
@@ -71,8 +71,6 @@ namespace Clans.Tests
             internal Fight()
             {
                 Mods.Install("StarLevelSystem,ValheimFortress");
-                Mods.Creature("Eikthyr");
-                Mods.Gear(ClansSettings.Activities.MagicItemPools["Meadows"]);
                 // The world has no global keys here; the boss asks for none.
                 def = ClansSettings.Activities.WorldBoss.Find("eikthyr");
                 key = def.RequiredKey;
