@@ -235,6 +235,8 @@ namespace Clans
 
             // Initialized only after every file has been registered with the watcher.
             ConfigFileWatcher.Initialize();
+            // The item names in the files can only be checked once the game's prefabs exist.
+            PrefabManager.OnVanillaPrefabsAvailable += RevalidateAll;
             Logger.LogDebug($"Registered {Files.Count} yaml config files.");
         }
 

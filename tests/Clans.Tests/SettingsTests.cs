@@ -74,14 +74,17 @@ namespace Clans.Tests
         }
 
         [Fact]
-        public void Cfg_values_set_before_a_start_take_effect_and_rule_on_players_without_changing_their_cfg()
+        public void Settings_set_before_a_start_are_checked_take_effect_and_rule_on_players_without_changing_their_cfg()
         {
             using var session = new Session();
             session.Server.Quit();
             string cfg = Path.Combine(session.Root, "server", "BepInEx", "config", "BralaDex.Clans.cfg");
             File.WriteAllText(cfg, File.ReadAllText(cfg)
                 .Replace("Creation Fee = 1000", "Creation Fee = 1234").Replace("Global Chat = true", "Global Chat = false"));
-            session.RestartServer();
+            // An item name is checked once the game's items exist.
+            string storage = Path.Combine(session.Root, "server", "BepInEx", "config", "Clans", "storage.yaml");
+            File.WriteAllText(storage, File.ReadAllText(storage).Replace("- Wood\n", "- MadeUpThing\n"));
+            Assert.Contains("AllowedItems has 'MadeUpThing', which is no item in this game", session.RestartServer().Output);
 
             GameProcess carl = session.Player("Carl", "Steam_203", "Coins:1000");
             carl.Run("clans-create Bears", "You need 1234 coins for that");
