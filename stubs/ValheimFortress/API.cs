@@ -5,6 +5,7 @@
 // completed when the last phase's creatures are dead. Only the final phase names its creatures; the stand-in has
 // no creature tables for the biome's waves, so those phases spawn nothing and pass one per state read.
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -90,7 +91,16 @@ namespace ValheimFortress
         // This API gives handles (stop and follow a challenge by its handle).
         public static bool SupportsHandles => true;
 
-        // Creature prefabs: those in ZNetScene with a Character that is not a player.
+        // Its own names for the bosses whose prefab names differ (as Clans' activities.yaml pairs them).
+        private static readonly Dictionary<string, string> s_prefabs = new Dictionary<string, string>
+        {
+            ["TheElder"] = "gd_king", ["Moder"] = "Dragon", ["Yagluth"] = "GoblinKing", ["TheQueen"] = "SeekerQueen",
+        };
+
+        private static GameObject Prefab(string creature) => ZNetScene.instance == null ? null
+            : ZNetScene.instance.GetPrefab(s_prefabs.TryGetValue(creature ?? "", out string prefab) ? prefab : creature ?? "");
+
+        // Creature prefabs, under its own names: those in ZNetScene with a Character that is not a player.
         public static List<string> GetSpawnableCreatures()
         {
             var names = new List<string>();
@@ -103,7 +113,7 @@ namespace ValheimFortress
                 Character character = prefab.GetComponent<Character>();
                 if (character != null && !character.IsPlayer())
                 {
-                    names.Add(prefab.name);
+                    names.Add(s_prefabs.FirstOrDefault(n => n.Value == prefab.name).Key ?? prefab.name);
                 }
             }
             return names;
@@ -118,7 +128,7 @@ namespace ValheimFortress
             }
             foreach (VFHoardEntry entry in definition.FinalPhase ?? new List<VFHoardEntry>())
             {
-                GameObject prefab = ZNetScene.instance.GetPrefab(entry.Creature ?? "");
+                GameObject prefab = Prefab(entry.Creature);
                 if (prefab == null || prefab.GetComponent<Character>() == null)
                 {
                     Log(LogLevel.Warning, "Unknown creature " + entry.Creature + "; the challenge does not start.");
@@ -206,7 +216,7 @@ namespace ValheimFortress
             int spawned = 0;
             foreach (VFHoardEntry entry in run.Definition.FinalPhase)
             {
-                GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(entry.Creature ?? "") : null;
+                GameObject prefab = Prefab(entry.Creature);
                 for (int i = 0; prefab != null && i < entry.Amount && spawned < max; i++)
                 {
                     GameObject go = Object.Instantiate(prefab, run.Points[spawned % run.Points.Length], Quaternion.identity);
