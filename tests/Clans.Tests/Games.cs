@@ -85,7 +85,8 @@ namespace Clans.Tests
         internal void Quit()
         {
             if (process.HasExited) return;
-            Type("quit");
+            // A player whose server has gone leaves by itself, maybe while the line is typed.
+            try { Type("quit"); } catch (IOException) { }
             if (!process.WaitForExit(20000)) process.Kill();
         }
 
