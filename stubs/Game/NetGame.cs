@@ -22,9 +22,17 @@ public class Game : MonoBehaviour
         }
     }
 
-    // The game's main object with the local character's profile (read from and saved to disk by PlayerProfile).
+    // The game's start: the main scene (the object database, networked-object scene and zones), Jotunn's events that
+    // the game's prefabs and items are there, then the game's main object with the local character's profile (read
+    // from and saved to disk by PlayerProfile).
     public static Game StandInStart(string characterName)
     {
+        GameObject main = new GameObject("_GameMain");
+        main.AddComponent<ObjectDB>();
+        main.AddComponent<ZNetScene>();
+        main.AddComponent<ZoneSystem>();
+        Jotunn.Managers.PrefabManager.StandInFireVanillaPrefabsAvailable();
+        Jotunn.Managers.ItemManager.StandInFireItemsRegistered();
         Game game = new GameObject("Game").AddComponent<Game>();
         game.m_playerProfile = new PlayerProfile(characterName);
         return game;

@@ -48,7 +48,7 @@ namespace Clans.Tests
         public void A_partys_magic_reward_item_goes_through_a_loot_roll_and_the_clan_log_names_its_winner()
         {
             using var mate = new Clanmate("ItemFavoriteFramework");
-            Mods.Until(() => AdminTests.Typed("clans-party-invite Bob").Contains("Invitation sent"));
+            TestGame.RunUntil(() => AdminTests.Typed("clans-party-invite Bob").Contains("Invitation sent"));
             mate.Settled("clans-party-accept", "Accepted Tester's invitation");
 
             // A World Boss fight of the two is won: each has a magic item to roll for.
@@ -61,7 +61,7 @@ namespace Clans.Tests
             });
             AdminTests.Typed($"clans-admin activity win {id}");
             Mods.Pumped(() => mate.Bob.Expect(@"Bob rolls \d+ for \$item_"));
-            Mods.Until(() => clan.Log.Count(e => e.Token == "$clans_log_loot_won") == 2);
+            TestGame.RunUntil(() => clan.Log.Count(e => e.Token == "$clans_log_loot_won") == 2);
             foreach (LogEntry won in clan.Log.Where(e => e.Token == "$clans_log_loot_won"))
             {
                 Assert.Contains(won.Args[0], new[] { TestGame.Character, "Bob" });
@@ -99,19 +99,6 @@ namespace Clans.Tests
                 if (Chainloader.PluginInfos.Remove(guid, out PluginInfo info)) UnityEngine.Object.Destroy(info.Instance.gameObject);
             }
             ModPresence.Init();
-        }
-
-        // Runs this game until done, while players in other processes go on.
-        internal static void Until(Func<bool> done)
-        {
-            bool met = done();
-            for (int i = 0; i < 400 && !met; i++)
-            {
-                TestGame.Frames(1);
-                Thread.Sleep(20);
-                met = done();
-            }
-            Assert.True(met);
         }
 
         // Runs this game's frames on another thread while this one waits on a player's process.
@@ -153,7 +140,7 @@ namespace Clans.Tests
             if (!ClanClient.InClan)
             {
                 global::Console.instance.StandInType("clans-create Bosshunters");
-                Mods.Until(() => ClanClient.InClan);
+                TestGame.RunUntil(() => ClanClient.InClan);
             }
             var listener = (TcpListener)typeof(ZNet).GetField("m_listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ZNet.instance);
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -161,7 +148,7 @@ namespace Clans.Tests
             Bob = Mods.Pumped(() => new GameProcess("client", port, data, "--name", "Bob", "--id", "Steam_2", "--mods", mods));
             string clan = ClanStore.State.Clans[ClanClient.Me.ClanId].Name;
             Settled("clans-apply " + clan, "Applied to " + clan);
-            Mods.Until(() => AdminTests.Typed("clans-accept Bob").Contains("Accepted Bob"));
+            TestGame.RunUntil(() => AdminTests.Typed("clans-accept Bob").Contains("Accepted Bob"));
             Mods.Pumped(() => Bob.Expect("You joined|Welcome"));
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -39,11 +38,11 @@ namespace Clans.Tests
             try
             {
                 File.WriteAllText(file.Path, "Levels: [\n");
-                RunUntil(() => file.LastError?.Contains("rejected because line") == true);
+                TestGame.RunUntil(() => file.LastError?.Contains("rejected because line") == true);
                 Assert.Same(inUse, ClansSettings.Levels);
 
                 File.WriteAllText(file.Path, "Levels: []\n");
-                RunUntil(() => file.LastError?.Contains("Levels is empty") == true);
+                TestGame.RunUntil(() => file.LastError?.Contains("Levels is empty") == true);
                 Assert.Same(inUse, ClansSettings.Levels);
             }
             finally
@@ -93,18 +92,6 @@ namespace Clans.Tests
             string own = File.ReadAllText(Path.Combine(carl.Data, "BepInEx", "config", "BralaDex.Clans.cfg"));
             Assert.Contains("Creation Fee = 1000", own);
             Assert.Contains("Global Chat = true", own);
-        }
-
-        // Runs frames (the file watcher polls on game time, the reload waits real time) until done.
-        private static void RunUntil(Func<bool> done)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.Elapsed.TotalSeconds < 20)
-            {
-                TestGame.Frames(1);
-                Thread.Sleep(5);
-            }
-            Assert.True(done());
         }
     }
 }

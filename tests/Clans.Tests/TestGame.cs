@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
 using Clans.Net;
-using Jotunn.Managers;
 using Splatform;
 using UnityEngine;
 using Xunit;
@@ -29,12 +30,6 @@ namespace Clans.Tests
             PlatformManager.StandInSetLocalUser("Steam_1", Character);
             Paths.StandInSetRoot(Data);
             Chainloader.StandInLoad(typeof(ClanNet).Assembly);
-            GameObject main = new GameObject("_GameMain");
-            main.AddComponent<ObjectDB>();
-            main.AddComponent<ZNetScene>();
-            main.AddComponent<ZoneSystem>();
-            PrefabManager.StandInFireVanillaPrefabsAvailable();
-            ItemManager.StandInFireItemsRegistered();
             Game.StandInStart(Character);
             ZNet.StandInStartServer(0, Data, "TestWorld", false);
             Console.StandInCreateGui(true);
@@ -45,6 +40,21 @@ namespace Clans.Tests
         internal static void Frames(int count)
         {
             for (int i = 0; i < count; i++) StandInLoop.RunFrame(0.05f);
+        }
+
+        // Runs frames (timers run on game time, answers from other threads and processes take real time) until done,
+        // which is asked once a frame (it may type a command).
+        internal static void RunUntil(Func<bool> done)
+        {
+            var clock = Stopwatch.StartNew();
+            bool met = done();
+            while (!met && clock.Elapsed.TotalSeconds < 20)
+            {
+                Frames(1);
+                Thread.Sleep(5);
+                met = done();
+            }
+            Assert.True(met);
         }
     }
 }
