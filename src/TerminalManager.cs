@@ -701,11 +701,14 @@ namespace Clans
                     if (clan == null) return;
                     int count = Math.Max(1, Math.Min(20, args.Args.GetInt(2, 1)));
 
+                    int next = clan.Applications.Count;
                     for (int i = 0; i < count; i++)
                     {
-                        string account = $"fake:applicant:{clan.Id}:{clan.Applications.Count}";
+                        // An account made by an earlier call (since accepted or declined, or still applying) is not used again.
+                        string account;
+                        do { account = $"fake:applicant:{clan.Id}:{next++}"; } while (ClanRules.Account(account) != null);
                         AccountRecord record = ClanRules.Account(account, true);
-                        record.LastCharacterName = $"Applicant {clan.Applications.Count + 1}";
+                        record.LastCharacterName = $"Applicant {next}";
                         record.PendingApplications.Add(clan.Id);
                         clan.Applications.Add(new ApplicationRecord
                         {

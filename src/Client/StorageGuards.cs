@@ -141,7 +141,7 @@ namespace Clans.Client
                         {
                             return false;
                         }
-                        if (item is not null && !ClanStorageClient.CanTake)
+                        if (Swaps(__instance.m_dragItem, __instance.m_dragAmount, item) && !ClanStorageClient.CanTake)
                         {
                             return Refuse("$clans_storage_no_withdraw");
                         }

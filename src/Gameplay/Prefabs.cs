@@ -411,7 +411,8 @@ namespace Clans.Gameplay
                 if (tier < tiers.Count && !string.IsNullOrEmpty(tiers[tier].BasePrefab) && PrefabManager.Instance.GetPrefab(tiers[tier].BasePrefab) != null)
                     basePrefab = tiers[tier].BasePrefab;
                 CustomItem item = new CustomItem(ClansPrefabs.RaceChest(tier), basePrefab);
-                if (item.ItemDrop == null) { Logger.LogError($"Could not copy {basePrefab} for race chest tier {tier}."); continue; }
+                // A chest that cannot be copied keeps its place, so each later chest stays at its tier's index.
+                if (item.ItemDrop == null) { Logger.LogError($"Could not copy {basePrefab} for race chest tier {tier}."); chests.Add(item); continue; }
 
                 ItemDrop.ItemData.SharedData shared = item.ItemDrop.m_itemData.m_shared;
                 shared.m_name = "$clans_race_chest_" + tier;

@@ -212,7 +212,7 @@ namespace Clans.Gameplay
                 }
 
                 samples++;
-                float distance = RetrySeconds * ClansPrefabs.PlacerRounds[round];
+                float distance = ClansPrefabs.PlacerRadius * ClansPrefabs.PlacerRounds[round];
                 // The first sample of the first round tries the marker's own spot.
                 Vector2 offset = round == 0 && samples == 1
                     ? Vector2.zero

@@ -524,7 +524,7 @@ internal static class ActivityService
 
     /// <summary>
     ///   A report of how the fight has developed: wave, outcome and the Fortress
-    ///   handle.  It is believed only from a sender near the shrine or owning it.
+    ///   handle.  It is believed only from a member near the shrine or owning it.
     /// </summary>
     private static void OnWorldBossState(ServerRequest request)
     {
@@ -540,7 +540,8 @@ internal static class ActivityService
             return;
         }
 
-        // Near the shrine, or the owner of its ZDO.
+        // A member of the clan, near the shrine or the owner of its ZDO.
+        if (ClanRules.ClanOf(request.Sender.Account)?.Id != clan.Id) { return; }
         if (Utils.DistanceXZ(request.Sender.Position, TotemPos(activity)) > ReportRange && !OwnsTotem(request.Sender, activity))
         {
             return;

@@ -288,7 +288,7 @@ namespace Clans.Server
         {
             text = text ?? "";
             // Cuts by UTF-16 code units, so a surrogate pair can be split at the boundary.
-            return text.Length <= max ? text : text.Substring(0, max);
+            return text.Length <= max ? text : text.Substring(0, Math.Max(0, max));
         }
 
         /// <summary>Replaces the angle brackets Valheim reads as rich-text markup with spaces.</summary>

@@ -263,7 +263,7 @@ internal static class StorageService
         if (!TryCount(after, out var counts, out var refused, out string error)) return error;
 
         // Items storage does not accept may stay where they were, but not grow.
-        if (!TryCount(before, out var was, out _, out string old)) return null;
+        if (!TryCount(before, out var was, out _, out string old)) return "the stored tab holds " + old;
         foreach (string item in refused)
             if (counts[item] > (was.TryGetValue(item, out int held) ? held : 0))
                 return "an item clan storage does not accept";

@@ -88,6 +88,10 @@ namespace Clans.Settings
         {
             var report = new ValidationReport();
 
+            // An empty entry in the file reads as null; it is skipped before the checks below.
+            if (next.Backgrounds?.RemoveAll(p => p == null) > 0) report.Warn("Backgrounds has an empty entry; it is skipped.");
+            if (next.Symbols?.RemoveAll(p => p == null) > 0) report.Warn("Symbols has an empty entry; it is skipped.");
+
             // These empty checks must come before the default repair below, which reads
             // Backgrounds[0] and Symbols[0].
             if (next.Backgrounds == null || next.Backgrounds.Count == 0)

@@ -151,18 +151,19 @@ namespace Clans.UI
             float bottom = Bottom(template);
             // The default spacing is the template's height plus a 9-unit gap.
             float slot = template.rect.height + 9f;
-            if (shared != null && Bottom(shared) > bottom)
+            // UI y grows upward: lower means a smaller y.
+            if (shared != null && Bottom(shared) < bottom)
             {
                 // When the shared panel reaches lower, the spacing is its gap to the checkbox, and
                 // the switches start below it.
-                slot = Bottom(shared) - bottom;
+                slot = bottom - Bottom(shared);
                 bottom = Bottom(shared);
             }
-            visibleToClan = Copy(template, "Clans_VisibleToClan", bottom + slot, "$clans_map_visible_to_clan",
+            visibleToClan = Copy(template, "Clans_VisibleToClan", bottom - slot, "$clans_map_visible_to_clan",
                 (on) => ClansConfig.VisibleToClan.Value = on);
-            pingClanOnly = Copy(template, "Clans_PingClanOnly", bottom + slot * 2f, "$clans_map_ping_clan_only",
+            pingClanOnly = Copy(template, "Clans_PingClanOnly", bottom - slot * 2f, "$clans_map_ping_clan_only",
                 (on) => ClansConfig.PingClanOnly.Value = on);
-            shareBounties = Copy(template, "Clans_ShareBounties", bottom + slot * 3f, "$clans_map_share_bounties",
+            shareBounties = Copy(template, "Clans_ShareBounties", bottom - slot * 3f, "$clans_map_share_bounties",
                 (on) => ClansConfig.ShareBounties.Value = on);
         }
 

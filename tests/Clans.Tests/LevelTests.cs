@@ -17,10 +17,7 @@ namespace Clans.Tests
         public void Level_page_contributes_upgrades_and_buys_feasts_through_the_server()
         {
             TestGame.Start();
-            // Another test may have left the player in its clan.
-            ClanRecord previous = ClanRules.ClanOf(ClanClient.MyAccount);
-            if (previous != null) AdminTests.Typed("clans-admin disband " + previous.Name.Replace(' ', '_'));
-            Left();
+            TestGame.LeaveClan();
             AdminTests.Typed("clans-admin fakeclan Larks 2");
             ClanRecord clan = ClanRules.ClanByName("Larks");
             string me = ClanClient.MyAccount;
@@ -80,13 +77,7 @@ namespace Clans.Tests
             Assert.Equal(StorageService.TakeResult.Short, StorageService.TryTakeShared(clan, new Dictionary<string, int> { ["Carrot"] = 1 }, out _));
 
             ApiEvents.RemoveServer(events.Add);
-            AdminTests.Typed("clans-admin disband Larks");
-            Left();
-        }
-
-        private static void Left()
-        {
-            for (int i = 0; i < 100 && ClanClient.InClan; i++) TestGame.Frames(1);
+            TestGame.LeaveClan();
         }
 
         private static NetResult Answer(Action<Action<NetResult>> send)

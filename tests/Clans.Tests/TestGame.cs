@@ -5,7 +5,10 @@ using System.IO;
 using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
+using Clans.Client;
 using Clans.Net;
+using Clans.Server;
+using Clans.Server.Model;
 using Splatform;
 using UnityEngine;
 using Xunit;
@@ -35,6 +38,14 @@ namespace Clans.Tests
             Console.StandInCreateGui(true);
             Player.StandInSpawnLocal(Character, new[] { new KeyValuePair<string, int>("Coins", 5000) });
             Frames(10);
+        }
+
+        // Disbands the clan another test may have left the player in, once the player's game knows it.
+        internal static void LeaveClan()
+        {
+            ClanRecord previous = ClanRules.ClanOf(ClanClient.MyAccount);
+            if (previous != null) AdminTests.Typed("clans-admin disband " + previous.Name.Replace(' ', '_'));
+            RunUntil(() => !ClanClient.InClan);
         }
 
         internal static void Frames(int count)

@@ -53,6 +53,21 @@ namespace Clans.Tests
             TestGame.Frames(5);
             Assert.Equal(ActivityState.BossPhase, activity.State);
 
+            // A player outside the clan, though at the shrine, cannot end its fight.
+            AccountRecord account = ClanRules.Account(ClanClient.MyAccount);
+            long clanId = account.ClanId;
+            account.ClanId = 0;
+            ClanRequests.Report(Op.ReportWorldBossState, pkg =>
+            {
+                pkg.Write(activity.Id);
+                pkg.Write(activity.Phase);
+                pkg.Write((byte)2);
+                pkg.Write(handle);
+            });
+            ClanNet.PumpLoopback();
+            account.ClanId = clanId;
+            Assert.Equal(ActivityState.BossPhase, activity.State);
+
             // The challenge is stopped elsewhere: the player's game reports the fight lost.
             ValheimFortress.API.StopChallenge(handle);
             fight.Until(() => activity.State == ActivityState.Failed ? activity : null, 100);

@@ -260,8 +260,11 @@ internal sealed class MembersPage : ClanPage
                 rank.Name = original;
         }
 
+        List<RankDef>? session = staged;
         ClientActions.EditRanks(result, delegate (NetResult r)
         {
+            // A reply to an editor session closed since then leaves the current one alone.
+            if (staged != session) return;
             // Cleared before the result check so a failed save can be retried.
             saving = false;
             if (r.Ok)

@@ -45,7 +45,7 @@ namespace Clans.UI.Pages
             UiBind.OnClick(T, "Left/StatusButtons/EditStatus", EditStatus);
             UiBind.OnClick(T, "Left/StatusButtons/PostInvite", () =>
             {
-                ChatClient.PostInvite(ChatLinkKind.ClanInvite, ChatChannel.Clan, result =>
+                ChatClient.PostInvite(ChatLinkKind.ClanInvite, ChatChannel.Global, result =>
                 {
                     if (result.Ok) ClansWindow.Status(UiBind.Loc("$clans_chat_invite_posted"));
                     else ClansWindow.ReportFailure(result);
