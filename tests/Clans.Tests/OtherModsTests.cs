@@ -137,11 +137,7 @@ namespace Clans.Tests
         internal Clanmate(string mods)
         {
             Mods.Install(mods);
-            if (!ClanClient.InClan)
-            {
-                global::Console.instance.StandInType("clans-create Bosshunters");
-                TestGame.RunUntil(() => ClanClient.InClan);
-            }
+            TestGame.JoinClan();
             var listener = (TcpListener)typeof(ZNet).GetField("m_listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ZNet.instance);
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             string data = Path.Combine(Path.GetTempPath(), "clans-bob-" + Guid.NewGuid().ToString("N"));

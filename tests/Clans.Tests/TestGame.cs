@@ -48,6 +48,14 @@ namespace Clans.Tests
             RunUntil(() => !ClanClient.InClan);
         }
 
+        // Founds a clan for the player unless another test has left the player in one.
+        internal static void JoinClan()
+        {
+            if (ClanClient.InClan) return;
+            Console.instance.StandInType("clans-create Bosshunters");
+            RunUntil(() => ClanClient.InClan);
+        }
+
         internal static void Frames(int count)
         {
             for (int i = 0; i < count; i++) StandInLoop.RunFrame(0.05f);

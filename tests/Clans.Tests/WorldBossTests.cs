@@ -41,15 +41,17 @@ namespace Clans.Tests
             using var fight = new Fight();
             ActivityInstance activity = fight.Begin();
             string handle = fight.Until(() => activity.FortressHandle != "" ? activity.FortressHandle : null, 100);
-
-            // A win seconds after the fight began is not believed; the boss phase it names is.
-            ClanRequests.Report(Op.ReportWorldBossState, pkg =>
+            // A state report, as the player's game sends it: the phase and the outcome (1 won, 2 lost).
+            void Report(int phase, byte outcome) => ClanRequests.Report(Op.ReportWorldBossState, pkg =>
             {
                 pkg.Write(activity.Id);
-                pkg.Write(ClansSettings.Activities.WorldBoss.Waves);
-                pkg.Write((byte)1);
+                pkg.Write(phase);
+                pkg.Write(outcome);
                 pkg.Write(handle);
             });
+
+            // A win seconds after the fight began is not believed; the boss phase it names is.
+            Report(ClansSettings.Activities.WorldBoss.Waves, 1);
             TestGame.Frames(5);
             Assert.Equal(ActivityState.BossPhase, activity.State);
 
@@ -57,13 +59,7 @@ namespace Clans.Tests
             AccountRecord account = ClanRules.Account(ClanClient.MyAccount);
             long clanId = account.ClanId;
             account.ClanId = 0;
-            ClanRequests.Report(Op.ReportWorldBossState, pkg =>
-            {
-                pkg.Write(activity.Id);
-                pkg.Write(activity.Phase);
-                pkg.Write((byte)2);
-                pkg.Write(handle);
-            });
+            Report(activity.Phase, 2);
             ClanNet.PumpLoopback();
             account.ClanId = clanId;
             Assert.Equal(ActivityState.BossPhase, activity.State);
@@ -90,11 +86,7 @@ namespace Clans.Tests
                 def = ClansSettings.Activities.WorldBoss.Find("eikthyr");
                 key = def.RequiredKey;
                 def.RequiredKey = "";
-                if (!ClanClient.InClan)
-                {
-                    global::Console.instance.StandInType("clans-create Bosshunters");
-                    Until(() => ClanClient.InClan ? "" : null, 40);
-                }
+                TestGame.JoinClan();
                 global::Console.instance.StandInType("clans-admin activity reset " + ClanStore.State.Clans[ClanClient.Me.ClanId].Name + " WorldBoss");
                 TestGame.Frames(2);
             }
