@@ -16,17 +16,17 @@ internal static class ConfigFileWatcher
     private static readonly Dictionary<string, WatchEntry> WatchedFiles =
         new(StringComparer.OrdinalIgnoreCase);
 
-    private static ConfigFileWatcherBehaviour watchProcess;
+    private static ConfigFileWatcherBehaviour watcherBehaviour;
 
     internal static void Initialize()
     {
         // Only one watcher object is ever created; later calls do nothing.
-        if (watchProcess != null) return;
+        if (watcherBehaviour != null) return;
         GameObject gameObject = new("Clans_ConfigFileWatcher");
         // The object survives scene loads and is hidden, so polling goes on across world changes.
         UnityEngine.Object.DontDestroyOnLoad(gameObject);
         gameObject.hideFlags = HideFlags.HideAndDontSave;
-        watchProcess = gameObject.AddComponent<ConfigFileWatcherBehaviour>();
+        watcherBehaviour = gameObject.AddComponent<ConfigFileWatcherBehaviour>();
         Logger.LogDebug("ConfigFileWatcher initialized.");
     }
 

@@ -43,34 +43,34 @@ internal static class ActivityPins
         bool everyone = ClansConfig.ActivityPinsForEveryone.Value;
 
         var wanted = new Dictionary<string, Wanted>();
-        foreach (var raid in ActivityClient.Active)
+        foreach (var activity in ActivityClient.Active)
         {
             // Unless the setting shows everyone's activities, only your own clan's are pinned;
             // clan id 0 means no clan, so nothing is shown.
-            if (!everyone && (myClan == 0 || raid.ClanId != myClan))
+            if (!everyone && (myClan == 0 || activity.ClanId != myClan))
             {
                 continue;
             }
 
-            string clan = ClanClient.Clan(raid.ClanId)?.Name ?? "";
-            if (raid.Type == ActivityType.WorldBoss)
+            string clan = ClanClient.Clan(activity.ClanId)?.Name ?? "";
+            if (activity.Type == ActivityType.WorldBoss)
             {
-                if (raid.Totem != ZDOID.None)
+                if (activity.Totem != ZDOID.None)
                 {
                     // Keys carry a kind prefix so a race's start and destination pins for the same
                     // activity id never collide.
-                    wanted["boss:" + raid.Id] = new Wanted { Position = raid.TotemPos, Type = Minimap.PinType.Boss, Label = Label("$clans_pin_world_boss", clan) };
+                    wanted["boss:" + activity.Id] = new Wanted { Position = activity.TotemPos, Type = Minimap.PinType.Boss, Label = Label("$clans_pin_world_boss", clan) };
                 }
             }
-            else if (raid.Type == ActivityType.Race)
+            else if (activity.Type == ActivityType.Race)
             {
-                if (raid.Totem != ZDOID.None)
+                if (activity.Totem != ZDOID.None)
                 {
-                    wanted["start:" + raid.Id] = new Wanted { Position = raid.TotemPos, Type = Minimap.PinType.Hildir1, Label = Label("$clans_pin_race_start", clan) };
+                    wanted["start:" + activity.Id] = new Wanted { Position = activity.TotemPos, Type = Minimap.PinType.Hildir1, Label = Label("$clans_pin_race_start", clan) };
                 }
-                if (raid.Dest != ZDOID.None)
+                if (activity.Dest != ZDOID.None)
                 {
-                    wanted["dest:" + raid.Id] = new Wanted { Position = raid.DestPos, Type = Minimap.PinType.Hildir3, Label = Label("$clans_pin_race_destination", clan) };
+                    wanted["dest:" + activity.Id] = new Wanted { Position = activity.DestPos, Type = Minimap.PinType.Hildir3, Label = Label("$clans_pin_race_destination", clan) };
                 }
             }
         }

@@ -37,8 +37,8 @@ internal static class BountyShare
     internal static void Init()
     {
         ClanNet.RegisterClient(Op.ClanBounties, OnBounties);
-        ClansConfig.ShareBounties.SettingChanged += OnWanted;
-        ClansConfig.ClanBounties.SettingChanged += OnWanted;
+        ClansConfig.ShareBounties.SettingChanged += OnSettingChanged;
+        ClansConfig.ClanBounties.SettingChanged += OnSettingChanged;
         if (EpicLootApi.BountiesAvailable)
         {
             // EpicLoot's data-change event only marks the state dirty; the report itself waits for
@@ -153,7 +153,7 @@ internal static class BountyShare
         Version++;
     }
 
-    private static void OnWanted(object sender, System.EventArgs args)
+    private static void OnSettingChanged(object sender, System.EventArgs args)
     {
         dirty = true;
     }

@@ -30,8 +30,8 @@ internal static class ChatClient
         ClanNet.RegisterClient(Op.ChatMessage, (reqId, body) => ChatLog.AddClans(ChatMessageInfo.Read(body)));
         ClanNet.RegisterClient(Op.ChatAttachments, (reqId, body) =>
         {
-            var links = ChatAttachmentsDto.Read(body, out string hash);
-            ChatLog.AddAttachments(hash, links);
+            var links = ChatAttachmentsDto.Read(body, out string senderPlatform);
+            ChatLog.AddAttachments(senderPlatform, links);
         });
         RegisterCommands();
     }

@@ -224,14 +224,14 @@ internal static class ChatItems
             var version = (Version.Item)pkg.ReadInt();
             (int hash, ItemDrop.ItemData item) = ItemDrop.ItemData.Load(pkg, version);
             // Falls back to the hash from the item data when the prefab name is not known locally.
-            GameObject icon = ObjectDB.instance.GetItemPrefab(prefab) ?? ObjectDB.instance.GetItemPrefab(hash);
-            ItemDrop source = icon != null ? icon.GetComponent<ItemDrop>() : null;
+            GameObject dropPrefab = ObjectDB.instance.GetItemPrefab(prefab) ?? ObjectDB.instance.GetItemPrefab(hash);
+            ItemDrop source = dropPrefab != null ? dropPrefab.GetComponent<ItemDrop>() : null;
             if (source == null)
                 return null;
             // Shared data comes from the local prefab, so the item renders with this client's
             // definitions.
             item.m_shared = source.m_itemData.m_shared;
-            item.m_dropPrefab = icon;
+            item.m_dropPrefab = dropPrefab;
             // A linked copy is only for display and must never count as equipped.
             item.m_equipped = false;
             return item;

@@ -1168,11 +1168,11 @@ namespace Clans.Common
                     }
                     // Callbacks for a prefab run in the order they were queued, so a later change
                     // to the same stat overwrites an earlier one.
-                    LiveItemDrops.ForEach(updatesByPrefab.Keys, (prefab, id) =>
+                    LiveItemDrops.ForEach(updatesByPrefab.Keys, (prefab, drop) =>
                     {
                         foreach (Action<ItemDrop.ItemData> update in updatesByPrefab[prefab])
                         {
-                            update(id.m_itemData);
+                            update(drop.m_itemData);
                         }
                     });
                 }

@@ -261,10 +261,10 @@ namespace Clans.Gameplay
             foreach (Rigidbody body in totem.GetComponentsInChildren<Rigidbody>(true))
                 UnityEngine.Object.DestroyImmediate(body);
 
-            Bounds table = MeshBounds(totem, destination.transform);
+            Bounds totemBounds = MeshBounds(totem, destination.transform);
             // Puts the totem's right edge a 0.3 gap left of the chest's left edge, held between
             // -2.0 and -0.8; a chest edge at -0.5 and a totem edge at 0.4 give -1.2.
-            float x = Mathf.Clamp(minimum.x - DestinationTotemGap - table.max.x, -2.0f, -0.8f);
+            float x = Mathf.Clamp(minimum.x - DestinationTotemGap - totemBounds.max.x, -2.0f, -0.8f);
             totem.transform.localPosition = new Vector3(x, 0f, 0f);
         }
 

@@ -366,12 +366,12 @@ internal static class ActivityService
     {
         // The start totem is placed now; the destination at Begin, measured
         // from where the start stands.
-        if (!WorldPlacement.TryFind(ClansSettings.Activities.Race.AllowedBiomes, out Vector3 what, out Heightmap.Biome biome))
+        if (!WorldPlacement.TryFind(ClansSettings.Activities.Race.AllowedBiomes, out Vector3 at, out Heightmap.Biome biome))
         {
             return "$clans_err_no_place";
         }
 
-        PlaceTotem(clan, activity, ClansPrefabs.TotemKind.RaceStart, what, biome);
+        PlaceTotem(clan, activity, ClansPrefabs.TotemKind.RaceStart, at, biome);
         activity.State = ActivityState.Placed;
         return null;
     }
@@ -922,8 +922,8 @@ internal static class ActivityService
 
             bool live = activity.State is ActivityState.Running or ActivityState.BossPhase;
 
-            bool begun = Reattach(activity, StartKind(activity), totems, placers, out ZDO totem, out bool totemPending);
-            if (begun)
+            bool startFound = Reattach(activity, StartKind(activity), totems, placers, out ZDO totem, out bool totemPending);
+            if (startFound)
             {
                 Vector3 at = totem.GetPosition();
                 activity.TotemUser = totem.m_uid.UserID;
@@ -934,8 +934,8 @@ internal static class ActivityService
                 activity.TotemPending = totemPending;
             }
 
-            bool destBegun = Reattach(activity, ClansPrefabs.TotemKind.RaceEnd, totems, placers, out ZDO end, out bool endPending);
-            if (destBegun)
+            bool destFound = Reattach(activity, ClansPrefabs.TotemKind.RaceEnd, totems, placers, out ZDO end, out bool endPending);
+            if (destFound)
             {
                 Vector3 at = end.GetPosition();
                 activity.DestUser = end.m_uid.UserID;
@@ -946,7 +946,7 @@ internal static class ActivityService
                 activity.DestPending = endPending;
             }
 
-            if (!begun || (activity.Type == ActivityType.Race && live && !destBegun))
+            if (!startFound || (activity.Type == ActivityType.Race && live && !destFound))
             {
                 EndAfterRestart(clan, activity, "$clans_log_activity_lost");
             }

@@ -159,10 +159,10 @@ internal static class Broadcaster
         AccountRecord record = ClanRules.Account(sender.Account, false);
         ClanRecord clan = record == null ? null : ClanRules.Clan(record.ClanId);
         MemberRecord member = ClanRules.Member(clan, sender.Account);
-        int roleId = member?.RankId ?? 0;
+        int rankId = member?.RankId ?? 0;
         ClanPermission permissions = ClanRules.Permissions(clan, member);
 
-        ClanNet.Send(sender, Op.MyAccount, 0, pkg => MyAccountInfo.Write(pkg, sender.Account, record, roleId, permissions));
+        ClanNet.Send(sender, Op.MyAccount, 0, pkg => MyAccountInfo.Write(pkg, sender.Account, record, rankId, permissions));
     }
 
     internal static void SendDetail(ClanSender sender, ClanRecord clan)

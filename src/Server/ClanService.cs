@@ -308,10 +308,10 @@ namespace Clans.Server
 
         private static void OnCancelCreate(ServerRequest request)
         {
-            long token = request.Body.ReadLong();
-            if (reservations.TryGetValue(token, out Reservation r) && r.Account == request.Sender.Account)
+            long reservationId = request.Body.ReadLong();
+            if (reservations.TryGetValue(reservationId, out Reservation r) && r.Account == request.Sender.Account)
             {
-                reservations.Remove(token);
+                reservations.Remove(reservationId);
             }
             request.Ok();
         }
@@ -870,12 +870,12 @@ namespace Clans.Server
             }
 
             // A non-leader may reshape only the ranks strictly below their own.
-            bool admin = ClanRules.IsLeader(clan, request.Sender.Account);
+            bool isLeader = ClanRules.IsLeader(clan, request.Sender.Account);
             int adminIndex = ClanRules.RankIndex(clan, ClanRules.Member(clan, request.Sender.Account).RankId);
-            ClanPermission mask = admin
+            ClanPermission mask = isLeader
                 ? ClanPermissions.All
                 : ClanRules.Permissions(clan, ClanRules.Member(clan, request.Sender.Account)) & ~ClanPermission.EditRanks;
-            if (!admin)
+            if (!isLeader)
             {
                 if (incoming.Count <= adminIndex)
                 {
@@ -898,7 +898,7 @@ namespace Clans.Server
             for (int i = 0; i < incoming.Count; i++)
             {
                 RankDef d = incoming[i];
-                if (!admin && i <= adminIndex)
+                if (!isLeader && i <= adminIndex)
                 {
                     RankDef untouched = clan.Ranks[i];
                     seen.Add(untouched.Id);

@@ -34,7 +34,7 @@ namespace Clans.Server;
   {
     var rolled = new HashSet<string>();
     if (reward.MagicItems <= 0 || pool.Count == 0 || !Available) return rolled;
-    var item = 0;
+    var groupNumber = 0;
     foreach (var group in Groups(activity))
     {
       // A single member gets no roll and is left out of the returned set, so the caller still
@@ -43,7 +43,7 @@ namespace Clans.Server;
       var ids = ItemFavoriteFrameworkAPI.ItemFavorites.PlayerIdsToJson(group.Select(m => m.PlayerId));
       // The clan id comes first after the prefix because OnRollEvent parses it back from this id;
       // a trailing counter keeps each group distinct within one activity.
-      var groupId = GroupPrefix + clan.Id + "-" + activity.Id + "-" + item++;
+      var groupId = GroupPrefix + clan.Id + "-" + activity.Id + "-" + groupNumber++;
       var options = Options(Localization.instance != null ? Localization.instance.Localize(ActivityService.Name(activity.Type)) : activity.Type.ToString(), groupId);
       // Every item of the group gets its own slot on one circle, e.g. 3 members with 2 items each
       // give 6 points 60 degrees apart.
@@ -78,7 +78,7 @@ namespace Clans.Server;
   /// <summary>Online members of a raid party roll together while the raid is live; anyone else alone.</summary>
   private static IEnumerable<List<(string Account, long PlayerId)>> Groups(ActivityInstance activity)
   {
-    var boxes = new Dictionary<long, List<(string Account, long PlayerId, long PartyId)>>();
+    var groups = new Dictionary<long, List<(string Account, long PlayerId, long PartyId)>>();
     foreach (var account in activity.Participants)
     {
       var party = PartyService.PartyOf(account);
@@ -90,19 +90,19 @@ namespace Clans.Server;
       // Raid members share one key so a whole raid rolls together; the raid id is negated so it
       // never lands on a positive party id.
       var key = party.RaidId != 0 ? -party.RaidId : party.Id; // negative keys cannot collide with party ids
-      if (!boxes.TryGetValue(key, out var box)) boxes[key] = box = new List<(string, long, long)>();
-      box.Add((account, playerId, party.Id));
+      if (!groups.TryGetValue(key, out var group)) groups[key] = group = new List<(string, long, long)>();
+      group.Add((account, playerId, party.Id));
     }
-    foreach (var box in boxes.Values)
+    foreach (var group in groups.Values)
     {
       // Up to RollMemberCap members roll as one group; a bigger raid is split back into its
       // parties by PartyId.
-      if (box.Count <= RollMemberCap)
+      if (group.Count <= RollMemberCap)
       {
-        yield return box.Select(m => (m.Account, m.PlayerId)).ToList();
+        yield return group.Select(m => (m.Account, m.PlayerId)).ToList();
         continue;
       }
-      foreach (var part in box.GroupBy(m => m.PartyId)) yield return part.Select(m => (m.Account, m.PlayerId)).ToList();
+      foreach (var part in group.GroupBy(m => m.PartyId)) yield return part.Select(m => (m.Account, m.PlayerId)).ToList();
     }
   }
 

@@ -278,10 +278,10 @@ internal static class StorageService
         // For example, 10 wood before and 7 after needs withdraw, and 12 after needs deposit.
         foreach (string item in was.Keys.Union(counts.Keys))
         {
-            was.TryGetValue(item, out int removed);
-            counts.TryGetValue(item, out int added);
-            if (added < removed && !canWithdraw) return "items taken without the withdraw permission";
-            if (added > removed && !canAdd)      return "items added without the deposit permission";
+            was.TryGetValue(item, out int heldBefore);
+            counts.TryGetValue(item, out int heldAfter);
+            if (heldAfter < heldBefore && !canWithdraw) return "items taken without the withdraw permission";
+            if (heldAfter > heldBefore && !canAdd)      return "items added without the deposit permission";
         }
         return null;
     }

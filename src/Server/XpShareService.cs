@@ -105,8 +105,8 @@ namespace Clans.Server
                 return;
             }
 
-            var account = ClanRules.ClanOf(sender.Account);
-            var perks = account == null ? null : ClanRules.Perks(account);
+            var clan = ClanRules.ClanOf(sender.Account);
+            var perks = clan == null ? null : ClanRules.Perks(clan);
             var giverPos = sender.Position;
             foreach (var memberAccount in party.Members)
             {
@@ -122,7 +122,7 @@ namespace Clans.Server
                 }
 
                 // Clan perks apply only when the member's account is in the sender's clan.
-                var sameClan = perks != null && (ClanRules.Account(memberAccount, false)?.ClanId ?? 0L) == account.Id;
+                var sameClan = perks != null && (ClanRules.Account(memberAccount, false)?.ClanId ?? 0L) == clan.Id;
                 var fraction = (sameClan ? perks.XpShareFraction : ClansConfig.XpShareFraction.Value) * toScale;
                 var range = sameClan ? perks.XpShareRange : ClansConfig.XpShareRange.Value;
                 // Any-distance sharing needs both the clan perk and the server setting.

@@ -53,31 +53,31 @@ namespace Clans.Settings
         /// </summary>
         internal static EmblemSettings BuildDefaults()
         {
-            var next = new EmblemSettings();
+            var defaults = new EmblemSettings();
 
             foreach (string shape in BackgroundShapes)
             {
-                next.Backgrounds.Add(new EmblemPart { Id = "bg_" + shape, Sprite = "bundle:bg_" + shape });
+                defaults.Backgrounds.Add(new EmblemPart { Id = "bg_" + shape, Sprite = "bundle:bg_" + shape });
             }
 
             foreach (string rune in Runes)
             {
-                next.Symbols.Add(new EmblemPart { Id = "rune_" + rune, Sprite = "bundle:rune_" + rune });
+                defaults.Symbols.Add(new EmblemPart { Id = "rune_" + rune, Sprite = "bundle:rune_" + rune });
             }
 
             foreach (string trophy in Trophies)
             {
                 // Trophy symbols use the item's own icon and are not tinted; their Id is the
                 // lowercased prefab name, e.g. "trophydeer".
-                next.Symbols.Add(new EmblemPart { Id = trophy.ToLowerInvariant(), Sprite = "item:" + trophy, Tint = false });
+                defaults.Symbols.Add(new EmblemPart { Id = trophy.ToLowerInvariant(), Sprite = "item:" + trophy, Tint = false });
             }
 
-            next.Palette = new List<string> { "#F2E6CF", "#C9B38A", "#8C6B3F", "#4A3220", "#1E1A17", "#5E5E5E", "#A8A8A8", "#FFFFFF", "#8E1B1B", "#C4462B", "#D9892B", "#E8C547", "#4F7A28", "#2E5C45", "#2B6C8F", "#24396B", "#5B3A7A", "#9C3D6E" };
+            defaults.Palette = new List<string> { "#F2E6CF", "#C9B38A", "#8C6B3F", "#4A3220", "#1E1A17", "#5E5E5E", "#A8A8A8", "#FFFFFF", "#8E1B1B", "#C4462B", "#D9892B", "#E8C547", "#4F7A28", "#2E5C45", "#2B6C8F", "#24396B", "#5B3A7A", "#9C3D6E" };
 
             // Both ids and both colours here match entries built above, so the defaults pass
             // Validate unchanged.
-            next.Default = new EmblemData { BackId = "bg_shield", BackColor = "#4A3220", FrontId = "rune_algiz", FrontColor = "#E8C547" };
-            return next;
+            defaults.Default = new EmblemData { BackId = "bg_shield", BackColor = "#4A3220", FrontId = "rune_algiz", FrontColor = "#E8C547" };
+            return defaults;
         }
 
         /// <summary>
@@ -175,26 +175,26 @@ namespace Clans.Settings
         {
             // Works on a copy, so the caller's emblem is never changed; a null emblem starts from
             // the default.
-            EmblemData next = emblem == null ? Default.Clone() : emblem.Clone();
+            EmblemData clean = emblem == null ? Default.Clone() : emblem.Clone();
 
-            if (FindBackground(next.BackId) == null)
+            if (FindBackground(clean.BackId) == null)
             {
-                next.BackId = Default.BackId;
+                clean.BackId = Default.BackId;
             }
-            if (FindSymbol(next.FrontId) == null)
+            if (FindSymbol(clean.FrontId) == null)
             {
-                next.FrontId = Default.FrontId;
+                clean.FrontId = Default.FrontId;
             }
-            if (!EmblemColors.TryParse(next.BackColor, out _))
+            if (!EmblemColors.TryParse(clean.BackColor, out _))
             {
-                next.BackColor = Default.BackColor;
+                clean.BackColor = Default.BackColor;
             }
-            if (!EmblemColors.TryParse(next.FrontColor, out _))
+            if (!EmblemColors.TryParse(clean.FrontColor, out _))
             {
-                next.FrontColor = Default.FrontColor;
+                clean.FrontColor = Default.FrontColor;
             }
 
-            return next;
+            return clean;
         }
     }
 

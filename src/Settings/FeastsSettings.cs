@@ -117,23 +117,23 @@ namespace Clans.Settings
                 {
                     continue;
                 }
-                global::Clans.Gameplay.ClansPrefabs.GuildFeastVariant biome = global::Clans.Gameplay.ClansPrefabs.GuildFeastOf(feast.Biome);
-                if (biome == null)
+                global::Clans.Gameplay.ClansPrefabs.GuildFeastVariant variant = global::Clans.Gameplay.ClansPrefabs.GuildFeastOf(feast.Biome);
+                if (variant == null)
                 {
                     report.Warn($"Feasts has Biome '{feast.Biome}', which is none of {string.Join(", ", global::Clans.Gameplay.ClansPrefabs.GuildFeasts.Select(f => f.Biome))}; it is left out.");
                     continue;
                 }
                 // Duplicates are found through the biome name the lookup resolves to, so two
                 // spellings of the same biome count as one.
-                if (!seen.Add(biome.Biome))
+                if (!seen.Add(variant.Biome))
                 {
-                    report.Warn($"Feasts lists {biome.Biome} twice; only the first is used.");
+                    report.Warn($"Feasts lists {variant.Biome} twice; only the first is used.");
                     continue;
                 }
 
                 // Replaces the configured spelling with the resolved name, so later lookups see
                 // one consistent form.
-                feast.Biome = biome.Biome;
+                feast.Biome = variant.Biome;
                 if (feast.MinClanLevel < 1)
                 {
                     feast.MinClanLevel = 1;
@@ -153,9 +153,9 @@ namespace Clans.Settings
                 // A feast with zero health, stamina and eitr is kept, and only a warning is given.
                 if (!feast.GivesFood)
                 {
-                    report.Warn($"the {biome.Biome} feast gives no health, stamina or eitr; it gives what the vanilla feast does.");
+                    report.Warn($"the {variant.Biome} feast gives no health, stamina or eitr; it gives what the vanilla feast does.");
                 }
-                feast.Cost = LevelsSettings.CleanItems(report, $"the {biome.Biome} feast's Cost", feast.Cost, checkItems);
+                feast.Cost = LevelsSettings.CleanItems(report, $"the {variant.Biome} feast's Cost", feast.Cost, checkItems);
                 clean.Add(feast);
             }
             next.Feasts = clean;

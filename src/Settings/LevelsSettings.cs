@@ -95,10 +95,10 @@ namespace Clans.Settings
                 }
             };
 
-            var next = new LevelsSettings();
+            var defaults = new LevelsSettings();
             for (int i = 0; i < xp.Length; i++)
             {
-                next.Levels.Add(new ClanLevelDef
+                defaults.Levels.Add(new ClanLevelDef
                 {
                     XpRequired = xp[i],
                     MaxMembers = members[i],
@@ -109,7 +109,7 @@ namespace Clans.Settings
                     XpShareAnyDistance = i >= 4
                 });
             }
-            return next;
+            return defaults;
         }
 
         internal static ValidationReport Validate(LevelsSettings next, LevelsSettings previous)
@@ -172,10 +172,10 @@ namespace Clans.Settings
         // in the game.
         internal static Dictionary<string, int> CleanItems(ValidationReport report, string where, Dictionary<string, int> items, bool checkItems)
         {
-            var next = new Dictionary<string, int>();
+            var cleaned = new Dictionary<string, int>();
             if (items == null)
             {
-                return next;
+                return cleaned;
             }
             foreach (var item in items)
             {
@@ -191,9 +191,9 @@ namespace Clans.Settings
                 {
                     report.Warn($"{where} has '{name}', which is no item in this game (names are prefab names and case matters).");
                 }
-                next[name] = item.Value;
+                cleaned[name] = item.Value;
             }
-            return next;
+            return cleaned;
         }
 
         /// <summary>

@@ -106,10 +106,10 @@ internal sealed class ActivityTracker : MonoBehaviour
         // the whole HUD rect.
         GameObject host = new GameObject("Clans_ActivityTracker", typeof(RectTransform));
         host.transform.SetParent(Hud.instance.m_rootObject.transform, false);
-        RectTransform beside = (RectTransform)host.transform;
-        beside.anchorMin = Vector2.zero;
-        beside.anchorMax = Vector2.one;
-        beside.offsetMin = beside.offsetMax = Vector2.zero;
+        RectTransform hostRect = (RectTransform)host.transform;
+        hostRect.anchorMin = Vector2.zero;
+        hostRect.anchorMax = Vector2.one;
+        hostRect.offsetMin = hostRect.offsetMax = Vector2.zero;
         instance = host.AddComponent<ActivityTracker>();
         instance.Build(prefab);
     }
@@ -277,7 +277,7 @@ internal sealed class ActivityTracker : MonoBehaviour
     /// long as that is shown, the measured stand-in otherwise.</summary>
     private void PlaceByMinimap()
     {
-        RectTransform beside = (RectTransform)frame.parent;
+        RectTransform hostRect = (RectTransform)frame.parent;
         Minimap minimap = Minimap.instance;
         RectTransform small = minimap != null && minimap.m_smallRoot != null && minimap.m_smallRoot.activeInHierarchy
             ? minimap.m_smallRoot.transform as RectTransform
@@ -288,14 +288,14 @@ internal sealed class ActivityTracker : MonoBehaviour
         {
             small.GetWorldCorners(corners);
             // corners[1] is the top-left of the four world corners, brought into the host's space.
-            place = beside.InverseTransformPoint(corners[1]);
+            place = hostRect.InverseTransformPoint(corners[1]);
         }
         else
         {
             // With no small minimap, the corner is taken from the host's top-right. For example,
             // on a 1920 by 1080 host centred on its pivot this gives (720, 500), and the panel
             // lands at (689, 386).
-            place = new Vector3(beside.rect.xMax + MinimapTopLeft.x, beside.rect.yMax + MinimapTopLeft.y, 0f);
+            place = new Vector3(hostRect.rect.xMax + MinimapTopLeft.x, hostRect.rect.yMax + MinimapTopLeft.y, 0f);
         }
 
         place.x -= LeftOfMinimap;
@@ -311,8 +311,8 @@ internal sealed class ActivityTracker : MonoBehaviour
 
     private void Fill(GameObject block, ActivityInfo info)
     {
-        Transform head = block.transform;
-        Image icon = UiBind.Get<Image>(head, "Head/Icon");
+        Transform root = block.transform;
+        Image icon = UiBind.Get<Image>(root, "Head/Icon");
         // The sprite is looked up only when the block has an icon to set, and a missing sprite
         // keeps the one already shown.
         Sprite sprite = icon != null ? ClansAssets.BundleSprite(ActivitiesPage.IconName(info.Type)) : null;
@@ -321,18 +321,18 @@ internal sealed class ActivityTracker : MonoBehaviour
             icon.sprite = sprite;
         }
 
-        UiBind.SetText(head, "Head/Title", UiBind.Loc(global::Clans.Server.ActivityService.Name(info.Type)));
+        UiBind.SetText(root, "Head/Title", UiBind.Loc(global::Clans.Server.ActivityService.Name(info.Type)));
 
         // What remains before the deadline — the activities page's countdown, with none for one
         // with no deadline.
-        UiBind.SetText(head, "Head/Time",
+        UiBind.SetText(root, "Head/Time",
             info.DeadlineUtc > 0 ? UiFormat.Span(info.DeadlineUtc - ClanClient.ServerNow) : "");
 
         // One line per thing the activity has you achieve.
         if (!lineLists.TryGetValue(block, out TemplateList lineList))
         {
             // Built once per block the first time it is filled.
-            lineList = new TemplateList(UiBind.Find(head, "Lines"), "Line");
+            lineList = new TemplateList(UiBind.Find(root, "Lines"), "Line");
             lineLists[block] = lineList;
         }
 

@@ -321,18 +321,18 @@ namespace Clans.UI
 
             // The normals' mean is the way the cloth faces; level and across it is the cloth's
             // width.
-            Vector3 length = Vector3.zero;
+            Vector3 facing = Vector3.zero;
             foreach (Vector3 n in normal)
             {
-                length += n;
+                facing += n;
             }
             // Normals that cancel out leave no facing, so a sideways facing is assumed rather than
             // normalizing a zero vector.
-            if (length.sqrMagnitude < 0.0001f)
+            if (facing.sqrMagnitude < 0.0001f)
             {
-                length = Vector3.right;
+                facing = Vector3.right;
             }
-            Vector3 across = Vector3.Cross(Vector3.up, -length.normalized);
+            Vector3 across = Vector3.Cross(Vector3.up, -facing.normalized);
             // across is level by construction. It is short when the facing is near vertical: under
             // 0.5 long, that is, within 30 degrees of straight up or down.
             if (across.sqrMagnitude < 0.25f)
@@ -344,23 +344,23 @@ namespace Clans.UI
             // Where the vertices lie along it, and how the texture runs.
             float first = float.MaxValue;
             float last = float.MinValue;
-            float bottom = float.MinValue;
+            float top = float.MinValue;
             float hem = float.MaxValue;
             foreach (Vector3 v in vertex)
             {
                 float along = Vector3.Dot(v, across);
                 first = Mathf.Min(first, along);
                 last = Mathf.Max(last, along);
-                bottom = Mathf.Max(bottom, v.y);
+                top = Mathf.Max(top, v.y);
                 hem = Mathf.Min(hem, v.y);
             }
             float span = last - first;
-            if (span < 0.01f || bottom - hem < 0.01f)
+            if (span < 0.01f || top - hem < 0.01f)
             {
                 return Unexpected("it has no size");
             }
 
-            float[] across1 = new float[count];
+            float[] tent = new float[count];
             float[] u = new float[count];
             float[] height = new float[count];
             float[] v1 = new float[count];
@@ -375,8 +375,8 @@ namespace Clans.UI
                 // of the way across gives 0.5, and so does one three quarters across. A texture
                 // mirrored about the middle has u that is linear in this value, which the fit
                 // checks.
-                across1[index] = 1f - Mathf.Abs(2f * along - 1f);
-                if (across1[index] < 0.02f)
+                tent[index] = 1f - Mathf.Abs(2f * along - 1f);
+                if (tent[index] < 0.02f)
                 {
                     pointTop = Mathf.Min(pointTop, vertex[index].y);
                 }
@@ -388,10 +388,10 @@ namespace Clans.UI
             }
 
             // The first fit gives u = strip + width * tent, so strip is the u at the cloth's sides
-            // and strip + width the u at its middle. The second gives v = fabric + lift * y, the
+            // and strip + width the u at its middle. The second gives v = baseV + lift * y, the
             // texture's v at any height.
-            Fit(across1, u, out float strip, out float width, out float miss);
-            Fit(height, v1, out float fabric, out float lift, out float off);
+            Fit(tent, u, out float strip, out float width, out float miss);
+            Fit(height, v1, out float baseV, out float lift, out float off);
             // Either fit off by more than the tolerance anywhere means the layout assumed by the
             // field and the redone UVs does not hold, so nothing is built.
             if (miss > FitTolerance || width < 0.01f)
@@ -412,21 +412,21 @@ namespace Clans.UI
             stripWidth = width;
 
             float emblemWide = EmblemWidth * span;
-            // bottom holds the largest y and pointTop the smallest y at the cloth's sides. The
-            // emblem centres on their midpoint, and pointTop is capped at bottom so a mesh with no
-            // side vertices still centres on bottom.
-            float clothBottom = (bottom + Mathf.Min(pointTop, bottom)) / 2f;
+            // top holds the largest y and pointTop the smallest y at the cloth's sides. The
+            // emblem centres on their midpoint, and pointTop is capped at top so a mesh with no
+            // side vertices still centres on top.
+            float clothMiddle = (top + Mathf.Min(pointTop, top)) / 2f;
             // lift turns a height in mesh units into v, so multiplying the emblem's mesh width by
             // it gives the v span of a square in the world. For a span of 2 and a lift of 0.25,
             // emblemWide is 1.8 and emblemHigh 0.45.
             float emblemHigh = emblemWide * lift;
             // Across, the rect is in the redone u, which runs 0 to 1 over the cloth, so
             // EmblemWidth is used as it is: 0.05 to 0.95. Vertically it is centred on the v of
-            // clothBottom.
-            emblemRect = new Rect(0.5f - EmblemWidth / 2f, fabric + lift * clothBottom - emblemHigh / 2f, EmblemWidth, emblemHigh);
+            // clothMiddle.
+            emblemRect = new Rect(0.5f - EmblemWidth / 2f, baseV + lift * clothMiddle - emblemHigh / 2f, EmblemWidth, emblemHigh);
 
             // And again, for the inventory: the mesh's outline scaled into the icon.
-            float scale = IconClothHeight / (bottom - hem);
+            float scale = IconClothHeight / (top - hem);
             iconPoints = new Vector2[count];
             for (int index = 0; index < count; index++)
             {
@@ -438,8 +438,8 @@ namespace Clans.UI
             iconTriangles = vanilla.triangles;
             float emblemSide = emblemWide * scale;
             // The same emblem size as on the cloth, scaled with the outline. It is square in the
-            // icon, centred across and at the height of clothBottom.
-            iconEmblem = new Rect(0.5f - emblemSide / 2f, IconBottom + (clothBottom - hem) * scale - emblemSide / 2f, emblemSide, emblemSide);
+            // icon, centred across and at the height of clothMiddle.
+            iconEmblem = new Rect(0.5f - emblemSide / 2f, IconBottom + (clothMiddle - hem) * scale - emblemSide / 2f, emblemSide, emblemSide);
 
             // A flat bar across the top, out past the cloth's sides.
             float poleWide = span * scale * (1f + 2f * IconPoleOverhang);
@@ -556,16 +556,16 @@ namespace Clans.UI
             int wide = normal.width;
             for (int y = 0; y < normal.height; y++)
             {
-                for (int half = wide / 2; half < wide; half++)
+                for (int x = wide / 2; x < wide; x++)
                 {
-                    int forgot = y * wide + half;
-                    Color32 was = pixel[forgot];
+                    int index = y * wide + x;
+                    Color32 was = pixel[index];
                     // Red carries the normal's sideways lean, and 255 - r flips it. With full
                     // alpha, r = 200 becomes 55. The alpha weighting means a pixel with alpha 0
                     // comes out as 255.
                     was.r = (byte)(255 - was.r * was.a / 255);
                     was.a = 255;
-                    pixel[forgot] = was;
+                    pixel[index] = was;
                 }
             }
             normal.SetPixels32(pixel);

@@ -91,10 +91,10 @@ namespace Clans.UI
 
             // The gap between the frame and the toast, measured from the prefabs as
             // placed rather than assumed.
-            float frameBottom = frameRect.localPosition.y + (1f - frameRect.pivot.y) * frameRect.rect.height;
-            float toastTop = toastRect.localPosition.y - toastRect.pivot.y * toastRect.rect.height;
+            float frameTop = frameRect.localPosition.y + (1f - frameRect.pivot.y) * frameRect.rect.height;
+            float toastBottom = toastRect.localPosition.y - toastRect.pivot.y * toastRect.rect.height;
             // At least 4 units, even if the prefabs overlap or touch.
-            toastGap = Mathf.Max(4f, toastTop - frameBottom);
+            toastGap = Mathf.Max(4f, toastBottom - frameTop);
 
             PartyClient.InvitesChanged += OnInvites;
             ClansConfig.PartyFramePosition.SettingChanged += OnPositionChanged;

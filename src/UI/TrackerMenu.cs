@@ -54,18 +54,18 @@ internal sealed class TrackerMenu : MonoBehaviour
 
         GameObject newButton = MakeButton(gui.m_repairButton.gameObject, compendium);
         RectTransform buttonRect = (RectTransform)newButton.transform;
-        RectTransform texts_ = (RectTransform)texts;
+        RectTransform textsRect = (RectTransform)texts;
 
         // One step left of the Texts button — the distance Skills sits from it, or a fixed
         // multiple of its width where there is no Skills button.
         Transform skills = compendium.Find("Skills");
         // The Skills button's offset from Texts is the step used. For example, with Texts at x 100
         // and Skills at x 160 the step is 60, and the tracker button goes to x 40.
-        float step = skills != null ? ((RectTransform)skills).anchoredPosition.x - texts_.anchoredPosition.x : texts_.sizeDelta.x * 1.7f;
-        buttonRect.anchorMin = texts_.anchorMin;
-        buttonRect.anchorMax = texts_.anchorMax;
+        float step = skills != null ? ((RectTransform)skills).anchoredPosition.x - textsRect.anchoredPosition.x : textsRect.sizeDelta.x * 1.7f;
+        buttonRect.anchorMin = textsRect.anchorMin;
+        buttonRect.anchorMax = textsRect.anchorMax;
         buttonRect.pivot = new Vector2(0.5f, 0.5f);
-        buttonRect.anchoredPosition = texts_.anchoredPosition - new Vector2(step, 0f);
+        buttonRect.anchoredPosition = textsRect.anchoredPosition - new Vector2(step, 0f);
 
         GameObject menu = Instantiate(prefab, compendium.parent, false);
         menu.name = "Clans_TrackerMenu";

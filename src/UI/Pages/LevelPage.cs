@@ -234,11 +234,11 @@ internal sealed class LevelPage : ClanPage
         {
             var lv    = i + 1;
             var def   = settings.Get(lv);
-            var atHand = lv == level;
+            var current = lv == level;
             var next   = lv == level + 1;
 
             var head = UiBind.Loc("$clans_level_title", lv);
-            if (atHand)
+            if (current)
             {
                 head += " " + UiBind.Loc("$clans_level_current");
             }
@@ -377,7 +377,7 @@ internal sealed class LevelPage : ClanPage
             // The offered-feast filter guarantees this prefab resolved, which the null-forgiving
             // operator relies on.
             var drop    = ClientActions.ItemPrefab(variant.Prefab)!;
-            var inner   = drop.m_itemData.m_shared;
+            var shared  = drop.m_itemData.m_shared;
 
             var unlocked = level >= def.MinClanLevel;
 
@@ -385,9 +385,9 @@ internal sealed class LevelPage : ClanPage
             UiBind.SetText(item.transform, "Texts/Name", UiBind.Loc(variant.Name));
             // The eitr figure is added only when the food gives eitr; values are rounded to whole
             // numbers for display.
-            UiBind.SetText(item.transform, "Texts/Info", inner.m_foodEitr > 0
-                ? UiBind.Loc("$clans_feast_info_eitr", Mathf.RoundToInt(inner.m_food), Mathf.RoundToInt(inner.m_foodStamina), Mathf.RoundToInt(inner.m_foodEitr))
-                : UiBind.Loc("$clans_feast_info", Mathf.RoundToInt(inner.m_food), Mathf.RoundToInt(inner.m_foodStamina)));
+            UiBind.SetText(item.transform, "Texts/Info", shared.m_foodEitr > 0
+                ? UiBind.Loc("$clans_feast_info_eitr", Mathf.RoundToInt(shared.m_food), Mathf.RoundToInt(shared.m_foodStamina), Mathf.RoundToInt(shared.m_foodEitr))
+                : UiBind.Loc("$clans_feast_info", Mathf.RoundToInt(shared.m_food), Mathf.RoundToInt(shared.m_foodStamina)));
 
             var cost = UiBind.Loc("$clans_feast_cost", ItemList(def.Cost, markShort: true));
             UiBind.SetText(item.transform, "Texts/Cost", unlocked

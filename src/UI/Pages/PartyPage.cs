@@ -230,10 +230,10 @@ namespace Clans.UI.Pages
                 bool free = entry == null || entry.PartyId == 0;
                 // Raid invites go only to the leader of another party that is not already in a
                 // raid.
-                bool ownParty = entry != null && entry.PartyId != 0 && entry.PartyLeader
+                bool leadsOtherParty = entry != null && entry.PartyId != 0 && entry.PartyLeader
                     && entry.PartyId != PartyClient.PartyId && entry.RaidId == 0;
                 UiBind.SetActive(t, "Invite", canInvite && free && !partyFull);
-                UiBind.SetActive(t, "InviteRaid", canInviteRaid && ownParty);
+                UiBind.SetActive(t, "InviteRaid", canInviteRaid && leadsOtherParty);
 
                 string account = candidate.Account;
                 string name = candidate.Name;

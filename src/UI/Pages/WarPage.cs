@@ -82,7 +82,7 @@ namespace Clans.UI.Pages
             var pending = war is not null && war.State == WarState.Proposed && war.ClanB == mine;
             // A declaration this clan sent and the other side has not answered yet; only this side
             // can withdraw it.
-            var mine_ = war is not null && war.State == WarState.Proposed && war.ClanA == mine;
+            var outgoing = war is not null && war.State == WarState.Proposed && war.ClanA == mine;
             // PeaceOfferedBy is zero when no offer stands; otherwise it holds the offering clan's
             // id.
             var peaceAsked = atWar && war!.PeaceOfferedBy != 0 && war.PeaceOfferedBy != mine;
@@ -91,7 +91,7 @@ namespace Clans.UI.Pages
             UiBind.SetActive(item, "Buttons/Declare", canManage && war is null);
             UiBind.SetActive(item, "Buttons/Accept", canManage && pending);
             UiBind.SetActive(item, "Buttons/Decline", canManage && pending);
-            UiBind.SetActive(item, "Buttons/Cancel", canManage && mine_);
+            UiBind.SetActive(item, "Buttons/Cancel", canManage && outgoing);
             UiBind.SetActive(item, "Buttons/OfferPeace", canManage && atWar && !peaceAsked && !peaceSent);
             // Asked: say yes or refuse. Asked themselves: all there is to do is wait.
             UiBind.SetActive(item, "Buttons/AcceptPeace", canManage && peaceAsked);
