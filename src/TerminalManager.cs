@@ -852,14 +852,14 @@ namespace Clans
                     }
                     else if (int.TryParse(arg, out int weeks))
                     {
-                        state.DebugWeekOffsetSeconds += weeks * 604800L;
+                        state.DebugWeekOffsetSeconds += weeks * WeeklyClock.Week;
                     }
                     else { args.Output.Error("Use +n, -n or reset.", true); return; }
 
                     WeeklyClock.DebugOffsetSeconds = state.DebugWeekOffsetSeconds;
                     ClanStore.MarkDirty();
                     ActivityService.MarkChanged();
-                    args.Output.Info($"Week clock shifted by {state.DebugWeekOffsetSeconds / 604800L} weeks.", true);
+                    args.Output.Info($"Week clock shifted by {state.DebugWeekOffsetSeconds / WeeklyClock.Week} weeks.", true);
                     break;
                 }
 

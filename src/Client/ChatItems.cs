@@ -108,14 +108,14 @@ internal static class ChatItems
         var links = new List<ChatLink>();
         foreach (var link in pending)
         {
-            if (links.Count >= 4)
+            if (links.Count >= ChatLimits.MaxLinks)
                 break;
             int index = text.IndexOf(link.Key, StringComparison.Ordinal);
             if (index < 0)
                 continue;
             byte[] payload = Serialize(link.Value);
             // Payloads over 6000 bytes are not sent and their token stays as plain text.
-            if (payload == null || payload.Length > 6000)
+            if (payload == null || payload.Length > ChatLimits.MaxItemPayload)
                 continue;
             // Example: "see [Sword (3)]" becomes "see [[0]]" for the first link taken.
             text = text.Substring(0, index) + "[[" + links.Count + "]]" + text.Substring(index + link.Key.Length);
@@ -135,12 +135,12 @@ internal static class ChatItems
         var links = new List<ChatLink>();
         foreach (var link in pending)
         {
-            if (links.Count >= 4)
+            if (links.Count >= ChatLimits.MaxLinks)
                 break;
             if (text.IndexOf(link.Key, StringComparison.Ordinal) < 0)
                 continue;
             byte[] payload = Serialize(link.Value);
-            if (payload != null && payload.Length <= 6000)
+            if (payload != null && payload.Length <= ChatLimits.MaxItemPayload)
                 links.Add(new ChatLink { Kind = ChatLinkKind.Item, Label = PlainName(link.Value), Payload = payload });
         }
         pending.Clear();

@@ -99,8 +99,8 @@ internal static class ClanStorageClient
 
         container = host.AddComponent<Container>();
         container.m_name = "$clans_storage";
-        container.m_width = 5;
-        container.m_height = 4;
+        container.m_width = Width;
+        container.m_height = Height;
         // Toggling the host active then inactive runs Container.Awake once, which the AwakePatch
         // intercepts to build the inventory.
         host.SetActive(true);

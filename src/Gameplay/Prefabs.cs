@@ -70,16 +70,16 @@ namespace Clans.Gameplay
 
             try
             {
-                GameObject start = MakeTotem("Clans_Totem_RaceStart", RaceStartBases, false);
+                GameObject start = MakeTotem(ClansPrefabs.RaceStart, RaceStartBases, false);
                 // The start and world-boss totems have no container, so their bases are cloned
                 // with the container stripped.
                 if (start != null) start.AddComponent<ClanTotem>();
 
-                GameObject boss = MakeTotem("Clans_Totem_WorldBoss", WorldBossBases, false);
+                GameObject boss = MakeTotem(ClansPrefabs.WorldBoss, WorldBossBases, false);
                 if (boss != null) boss.AddComponent<ClanTotem>();
 
                 // The race destination keeps its base chest's container, resized and made public.
-                GameObject end = MakeTotem("Clans_Totem_RaceEnd", RaceEndBases, true);
+                GameObject end = MakeTotem(ClansPrefabs.RaceEnd, RaceEndBases, true);
                 if (end != null)
                 {
                     Container chest = end.GetComponentInChildren<Container>(true);
@@ -164,7 +164,7 @@ namespace Clans.Gameplay
             holder.SetActive(false);
             UnityEngine.Object.DontDestroyOnLoad(holder);
 
-            GameObject placer = new GameObject("Clans_TotemPlacer");
+            GameObject placer = new GameObject(ClansPrefabs.Placer);
             placer.transform.SetParent(holder.transform, false);
             ZNetView nview = placer.AddComponent<ZNetView>();
             nview.m_persistent = true;
@@ -404,7 +404,7 @@ namespace Clans.Gameplay
         {
             // Exactly three tiers are made, whatever count the settings list; tiers the settings
             // omit use the default bases.
-            for (int tier = 0; tier < 3; tier++)
+            for (int tier = 0; tier < ClansPrefabs.RaceTiers; tier++)
             {
                 string basePrefab = ChestBases[tier];
                 List<RaceTier> tiers = ClansSettings.Activities.Race.Tiers;

@@ -31,13 +31,13 @@ namespace Clans.Gameplay
             string value;
             // A chest with no valid race id reads as race 0, which no destination accepts and no
             // running race has.
-            return item != null && item.m_customData != null && item.m_customData.TryGetValue("clans_race", out value) && long.TryParse(value, out long id) ? id : 0;
+            return item != null && item.m_customData != null && item.m_customData.TryGetValue(ClansPrefabs.RaceIdData, out value) && long.TryParse(value, out long id) ? id : 0;
         }
 
         internal static int SerialOf(ItemDrop.ItemData item)
         {
             string value;
-            return item != null && item.m_customData != null && item.m_customData.TryGetValue("clans_serial", out value) && int.TryParse(value, out int serial) ? serial : 0;
+            return item != null && item.m_customData != null && item.m_customData.TryGetValue(ClansPrefabs.RaceSerialData, out value) && int.TryParse(value, out int serial) ? serial : 0;
         }
 
         internal static bool Carrying(Humanoid humanoid)

@@ -21,7 +21,7 @@ namespace Clans.Gameplay
         /// </summary>
         private static readonly int OwnerHash = "clans_tomb_owner".GetStableHashCode();
         private static readonly int PrivateHash = "clans_tomb_private".GetStableHashCode();
-        private static readonly int ClanHash = "clans_clan".GetStableHashCode();
+        private static readonly int ClanHash = ClansPrefabs.ClanKey.GetStableHashCode();
         private const string PrivateRpc = "Clans_TombPrivate";
 
         /// <summary>

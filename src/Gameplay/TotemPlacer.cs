@@ -79,8 +79,8 @@ namespace Clans.Gameplay
             }
 
             var zdo = view.GetZDO();
-            activityId = zdo.GetLong("clans_activity", 0L);
-            clanId = zdo.GetLong("clans_clan", 0L);
+            activityId = zdo.GetLong(ClansPrefabs.ActivityKey, 0L);
+            clanId = zdo.GetLong(ClansPrefabs.ClanKey, 0L);
             kind = Totems.KindOf(zdo);
         }
 
@@ -180,7 +180,7 @@ namespace Clans.Gameplay
             bestFaults = Placement.Faults.None;
             readyZones.Clear();
             // Zero means no biome was stamped on the placer.
-            biome = (Heightmap.Biome)view.GetZDO().GetInt("clans_biome", 0);
+            biome = (Heightmap.Biome)view.GetZDO().GetInt(ClansPrefabs.BiomeKey, 0);
             if (biome == Heightmap.Biome.None)
             {
                 Vector3 position = transform.position;
@@ -290,7 +290,7 @@ namespace Clans.Gameplay
                 spot, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
 
             Totems.Stamp(zdo, activityId, kind, clanId);
-            zdo.Set("clans_snapped", true);
+            zdo.Set(ClansPrefabs.SnappedKey, true);
             Logger.LogDebug(
                 $"Placed the clan activity's {kind} totem at {spot}, {Utils.DistanceXZ(spot, transform.position):0} m from its marker.");
             // The marker is removed once the totem exists. Afterwards, Blocked on other placers

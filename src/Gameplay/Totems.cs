@@ -45,15 +45,15 @@ internal static class Totems
     {
         // Activity and clan ids are stored as longs; an activity id of 0 reads as unstamped, and
         // FindStamped refuses it.
-        zdo.Set("clans_activity", activityId);
-        zdo.Set("clans_kind", (int)kind);
-        zdo.Set("clans_clan", clanId);
+        zdo.Set(ClansPrefabs.ActivityKey, activityId);
+        zdo.Set(ClansPrefabs.KindKey, (int)kind);
+        zdo.Set(ClansPrefabs.ClanKey, clanId);
     }
 
     /// <summary>
     /// An unstamped object reads kind 0, whatever that enum value is.
     /// </summary>
-    internal static ClansPrefabs.TotemKind KindOf(ZDO zdo) => (ClansPrefabs.TotemKind)zdo.GetInt("clans_kind");
+    internal static ClansPrefabs.TotemKind KindOf(ZDO zdo) => (ClansPrefabs.TotemKind)zdo.GetInt(ClansPrefabs.KindKey);
 
     internal static bool IsPlacer(ZDO zdo)
     {
@@ -69,7 +69,7 @@ internal static class Totems
         Prepare();
         // Sectors are 64 m wide, so a reach of 100 m rounds up to 2 sectors each way; the exact XZ
         // distance test below trims the square back to a circle.
-        int sectorReach = Mathf.CeilToInt(reach / 64f);
+        int sectorReach = Mathf.CeilToInt(reach / ZoneSystem.c_ZoneSize);
         sectorObjects.Clear();
         ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(near), new SimulationDistance(sectorReach, 0), sectorObjects);
         foreach (ZDO z in sectorObjects)
@@ -77,7 +77,7 @@ internal static class Totems
             // Prefab filter first, since it is a cheap hash lookup that skips most objects before
             // any ZDO field is read.
             if (!stampedPrefabs.Contains(z.GetPrefab())) continue;
-            if (z.GetLong("clans_activity") != activityId) continue;
+            if (z.GetLong(ClansPrefabs.ActivityKey) != activityId) continue;
             // Horizontal distance only, so height differences never exclude a marker.
             if (Utils.DistanceXZ(z.GetPosition(), near) > reach) continue;
             into.Add(z);
@@ -88,12 +88,12 @@ internal static class Totems
     {
         // Lazy so the hashes are built on first use; the placer is itself a stamped prefab.
         if (stampedPrefabs is not null) return;
-        placerHash = StringExtensionMethods.GetStableHashCode("Clans_TotemPlacer");
+        placerHash = StringExtensionMethods.GetStableHashCode(ClansPrefabs.Placer);
         stampedPrefabs = new HashSet<int>
         {
-            StringExtensionMethods.GetStableHashCode("Clans_Totem_RaceStart"),
-            StringExtensionMethods.GetStableHashCode("Clans_Totem_RaceEnd"),
-            StringExtensionMethods.GetStableHashCode("Clans_Totem_WorldBoss"),
+            StringExtensionMethods.GetStableHashCode(ClansPrefabs.RaceStart),
+            StringExtensionMethods.GetStableHashCode(ClansPrefabs.RaceEnd),
+            StringExtensionMethods.GetStableHashCode(ClansPrefabs.WorldBoss),
             placerHash,
         };
     }

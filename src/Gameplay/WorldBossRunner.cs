@@ -71,7 +71,7 @@ internal sealed class WorldBossRunner
         if (info != null && !string.IsNullOrEmpty(info.FortressHandle))
             handle = info.FortressHandle; // the server remembers the shard's own handle
         if (string.IsNullOrEmpty(handle))
-            handle = zdo.GetString("clans_vf_handle", "");
+            handle = zdo.GetString(ClansPrefabs.FortressHandleKey, "");
         // The server no longer lists this activity: stop the waves that are still running.
         if (info == null)
         {
@@ -93,7 +93,7 @@ internal sealed class WorldBossRunner
 
         if (string.IsNullOrEmpty(handle))
         {
-            if (zdo.GetBool("clans_vf_started", false))
+            if (zdo.GetBool(ClansPrefabs.FortressStartedKey, false))
             {
                 Report(info.Phase, StatusLost); // we started it before and lost the handle (a world reload) - end the scene
                 return;
@@ -131,7 +131,7 @@ internal sealed class WorldBossRunner
             return;
         }
         // Mark the fight as started before asking, so a handle lost later ends the scene instead of starting a second fight.
-        view.GetZDO().Set("clans_vf_started", true);
+        view.GetZDO().Set(ClansPrefabs.FortressStartedKey, true);
         var limits = ClansSettings.Activities.WorldBoss;
         // Difficulty is clamped to the three tiers 0 to 2, which index the per-tier lists in the
         // settings.
@@ -166,8 +166,8 @@ internal sealed class WorldBossRunner
         }
         // Handle and portal points are stored on the totem's ZDO so a new Tick or another client
         // can pick them up.
-        view.GetZDO().Set("clans_vf_handle", handle);
-        view.GetZDO().Set("clans_portals", FormatPoints(spawnPoints));
+        view.GetZDO().Set(ClansPrefabs.FortressHandleKey, handle);
+        view.GetZDO().Set(ClansPrefabs.PortalsKey, FormatPoints(spawnPoints));
         lastPhase = 0;
         Report(0, StatusRunning);
     }

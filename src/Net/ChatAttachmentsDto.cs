@@ -22,7 +22,7 @@ namespace Clans.Net
             int count = pkg.ReadInt();
             var links = new List<ChatLink>();
             // Reads at most four links; any links past four are left unread in pkg.
-            for (int i = 0; i < count && i < 4; i++) links.Add(ChatLink.Read(pkg));
+            for (int i = 0; i < count && i < ChatLimits.MaxLinks; i++) links.Add(ChatLink.Read(pkg));
             return links;
         }
     }

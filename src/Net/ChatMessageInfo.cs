@@ -44,7 +44,7 @@ namespace Clans.Net
             int count = pkg.ReadInt();
             // Caps at four links no matter what count says, so a large or bogus count cannot make
             // the loop run long.
-            for (int i = 0; i < count && i < 4; i++) m.Links.Add(ChatLink.Read(pkg));
+            for (int i = 0; i < count && i < ChatLimits.MaxLinks; i++) m.Links.Add(ChatLink.Read(pkg));
             return m;
         }
     }

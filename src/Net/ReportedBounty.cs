@@ -60,7 +60,7 @@ namespace Clans.Net
             for (var i = 0; i < adds; i++)
             {
                 var add = new ReportedBountyAdd { MonsterId = pkg.ReadString(), Count = pkg.ReadInt() };
-                if (i < 10)
+                if (i < BountyLimits.MaxAdds)
                 {
                     bounty.Adds.Add(add);
                 }

@@ -480,7 +480,7 @@ internal static class ActivityService
         byte[] raw = zdo.GetByteArray(ZDOVars.s_items);
         if (raw != null && raw.Length > 0)
         {
-            Inventory contents = new("clans_race_check", null, 8, 5);
+            Inventory contents = new("clans_race_check", null, Prefabs.DestinationWidth, Prefabs.DestinationHeight);
             contents.Load(new ZPackage(raw));
             foreach (ItemDrop.ItemData item in contents.GetAllItems())
             {
@@ -874,10 +874,10 @@ internal static class ActivityService
 
         HashSet<int> prefabs = new()
         {
-            "Clans_Totem_RaceStart".GetStableHashCode(),
-            "Clans_Totem_RaceEnd".GetStableHashCode(),
-            "Clans_Totem_WorldBoss".GetStableHashCode(),
-            "Clans_TotemPlacer".GetStableHashCode()
+            ClansPrefabs.RaceStart.GetStableHashCode(),
+            ClansPrefabs.RaceEnd.GetStableHashCode(),
+            ClansPrefabs.WorldBoss.GetStableHashCode(),
+            ClansPrefabs.Placer.GetStableHashCode()
         };
         int runnerPrefab = FortressRunnerPrefab.GetStableHashCode();
 
@@ -896,7 +896,7 @@ internal static class ActivityService
 
             if (!prefabs.Contains(prefab)) { continue; }
 
-            long id = zdo.GetLong("clans_activity", 0);
+            long id = zdo.GetLong(ClansPrefabs.ActivityKey, 0);
             if (!active.ContainsKey(id))
             {
                 // Belongs to no active activity.
@@ -1011,9 +1011,9 @@ internal static class ActivityService
     private static ZDO MakePlacer(ClanRecord clan, ActivityInstance activity, ClansPrefabs.TotemKind kind,
         Vector3 point, Heightmap.Biome biome)
     {
-        ZDO zdo = Totems.CreateObject("Clans_TotemPlacer", point, Quaternion.identity);
+        ZDO zdo = Totems.CreateObject(ClansPrefabs.Placer, point, Quaternion.identity);
         Totems.Stamp(zdo, activity.Id, kind, clan.Id);
-        zdo.Set("clans_biome", (int)biome);
+        zdo.Set(ClansPrefabs.BiomeKey, (int)biome);
         return zdo;
     }
 

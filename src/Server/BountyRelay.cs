@@ -364,7 +364,7 @@ internal static class BountyRelay
         };
 
         // At most 10 add groups are kept; each count is clamped to 0..1000.
-        foreach (ReportedBountyAdd add in report.Adds.Take(10))
+        foreach (ReportedBountyAdd add in report.Adds.Take(BountyLimits.MaxAdds))
         {
             bounty.Adds.Add(new BountyAddRecord
             {

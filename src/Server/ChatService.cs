@@ -94,7 +94,7 @@ namespace Clans.Server
             int linkCount = request.Body.ReadInt();
 
             // Links ride along as typed values, cleaned here like the text.
-            if (linkCount < 0 || linkCount > 4) { request.Fail("$clans_err_bad_request"); return; }
+            if (linkCount < 0 || linkCount > ChatLimits.MaxLinks) { request.Fail("$clans_err_bad_request"); return; }
             // A null result means ReadItemLinks has already failed the request, so the handler
             // only returns.
             var links = ReadItemLinks(request, linkCount);
@@ -130,7 +130,7 @@ namespace Clans.Server
                 ChatLink link = ChatLink.Read(request.Body);
                 // Only item links are accepted from players; the payload must hold between 1 and
                 // 6000 bytes. One bad link fails the whole request.
-                if (link.Kind != ChatLinkKind.Item || link.Payload == null || link.Payload.Length == 0 || link.Payload.Length > 6000)
+                if (link.Kind != ChatLinkKind.Item || link.Payload == null || link.Payload.Length == 0 || link.Payload.Length > ChatLimits.MaxItemPayload)
                 { request.Fail("$clans_err_bad_request"); return null; }
                 // Id belongs to invite links, never to a chat item — strip whatever a client sent.
                 link.Id = 0;
@@ -154,7 +154,7 @@ namespace Clans.Server
 
             // At least one link is required here, unlike OnSend, because attaching nothing would
             // carry no content.
-            if (linkCount <= 0 || linkCount > 4) { request.Fail("$clans_err_bad_request"); return; }
+            if (linkCount <= 0 || linkCount > ChatLimits.MaxLinks) { request.Fail("$clans_err_bad_request"); return; }
             if (string.IsNullOrEmpty(platform) || platform.Length > 96) { request.Fail("$clans_err_bad_request"); return; }
             var items = ReadItemLinks(request, linkCount);
             if (items == null) return;

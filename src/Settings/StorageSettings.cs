@@ -136,9 +136,9 @@ namespace Clans.Settings
         {
             // The race check comes before RestrictItems, so race chests are refused even with
             // restriction off.
-            for (int race = 0; race < 3; race++)
+            for (int tier = 0; tier < ClansPrefabs.RaceTiers; tier++)
             {
-                if (prefabHash == ClansPrefabs.RaceChest(race).GetStableHashCode())
+                if (prefabHash == ClansPrefabs.RaceChest(tier).GetStableHashCode())
                     return false;
             }
 
