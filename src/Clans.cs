@@ -74,8 +74,7 @@ namespace Clans
 
         private static void PatchAll()
         {
-            System.Type[] types = AccessTools.GetTypesFromAssembly(typeof(Clans).Assembly);
-            foreach (System.Type type in types)
+            foreach (System.Type type in AccessTools.GetTypesFromAssembly(typeof(Clans).Assembly))
             {
                 // Only patch classes: Harmony runs a class's static Prepare method as a patch hook,
                 // and other classes (YamlConfigManager, BannerArt) have a Prepare of their own.

@@ -212,7 +212,7 @@ internal static class ClanClient
         ServerCapabilities = (ModPresence.Capability)body.ReadInt();
         // Only whole seconds are kept, so the offset can be off by up to a second plus the
         // message's travel time.
-        serverClockOffset = serverNow - (long)System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        serverClockOffset = serverNow - System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
         // Only the first Welcome of a session arms the login status; a repeated Welcome keeps the
         // flag as it is.
