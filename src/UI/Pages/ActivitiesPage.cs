@@ -13,7 +13,7 @@ using UnityEngine.UI;
 
 namespace Clans.UI.Pages
 {
-    // [Activities]: three types the settings can switch off one by one. A tile can be started when
+    // Three activity types the settings can switch off one by one. A tile can be started when
     // the clan runs none of its type, is not locked out for the period and - for the world boss -
     // the server has the required mods and a boss is available. Start and cancel open a confirm
     // pop-up and need the StartActivities permission.
