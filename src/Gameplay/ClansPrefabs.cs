@@ -23,6 +23,10 @@ internal static class ClansPrefabs
     internal const string ActivityKey = "clans_activity";
     internal const string KindKey = "clans_kind";
     internal const string ClanKey = "clans_clan";
+    /// <summary>
+    /// Set once a snap has happened, so later calls leave the stored position alone even if the
+    /// ground under it changes.
+    /// </summary>
     internal const string SnappedKey = "clans_snapped";
     internal const string BiomeKey = "clans_biome";
     internal const string FortressStartedKey = "clans_vf_started";

@@ -9,12 +9,6 @@ namespace Clans.Gameplay;
 /// own ZDO, so the usual ZDO sync carries it to every client.
 internal static class Totems
 {
-    /// <summary>
-    /// Set once a snap has happened, so later calls leave the stored position alone even if the
-    /// ground under it changes.
-    /// </summary>
-    private const string SnappedKey = "clans_snapped";
-
     private static HashSet<int> stampedPrefabs;
     private static int placerHash;
     /// <summary>
@@ -104,7 +98,7 @@ internal static class Totems
     {
         ZDO zdo = view.GetZDO();
         // Checked first so an already snapped object costs one ZDO read per call.
-        if (zdo.GetBool(SnappedKey)) return;
+        if (zdo.GetBool(ClansPrefabs.SnappedKey)) return;
         if (ZoneSystem.instance == null || !ZoneSystem.instance.IsZoneLoaded(transform.position)) return;
         // Ground height can fail even in a loaded zone; returning without setting the flag lets a
         // later call retry.
@@ -115,7 +109,7 @@ internal static class Totems
         // Written to the ZDO too, so other clients and the saved world get the snapped position,
         // not just this transform.
         zdo.SetPosition(spot);
-        zdo.Set(SnappedKey, true);
+        zdo.Set(ClansPrefabs.SnappedKey, true);
     }
 }
 
